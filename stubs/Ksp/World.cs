@@ -306,6 +306,7 @@ public class Vessel : MonoBehaviour
     void Awake()
     {
         precalc = gameObject.AddComponent<VesselPrecalculate>();
+        FlightGlobals.Register(this);
     }
 
     /// <summary>
@@ -344,7 +345,6 @@ public class Vessel : MonoBehaviour
             p.transform.localPosition = offs[i];
             p.transform.localRotation = rots[i];
         }
-        FlightGlobals.Register(v);
         v.UpdateState();
         return v;
     }
@@ -512,7 +512,15 @@ public class FlightGlobals : MonoBehaviour
     public static CelestialBody currentMainBody;
 
     public static List<Vessel> Vessels { get { vessels.RemoveAll(v => v == null); return vessels; } }
-    public static List<Vessel> VesselsLoaded { get { vesselsLoaded.RemoveAll(v => v == null || !v.loaded); return vesselsLoaded; } }
+    public static List<Vessel> VesselsLoaded
+    {
+        get
+        {
+            vesselsLoaded.Clear();
+            vesselsLoaded.AddRange(Vessels.FindAll(v => v.loaded));
+            return vesselsLoaded;
+        }
+    }
     public static List<CelestialBody> Bodies { get { bodies.RemoveAll(b => b == null); return bodies; } }
     public static Vessel ActiveVessel => active != null ? active : null;
     public static bool RefFrameIsRotating => true;
@@ -526,13 +534,11 @@ public class FlightGlobals : MonoBehaviour
     internal static void Register(Vessel v)
     {
         if (!vessels.Contains(v)) vessels.Add(v);
-        if (v.loaded && !vesselsLoaded.Contains(v)) vesselsLoaded.Add(v);
     }
 
     internal static void Unregister(Vessel v)
     {
         vessels.Remove(v);
-        vesselsLoaded.Remove(v);
         if (ReferenceEquals(active, v)) active = null;
     }
 
