@@ -62,7 +62,8 @@ namespace MM3Example
         readonly HashSet<GameObject> keep = new HashSet<GameObject>();
         int shownLog, shownMsgs;
 
-        /// <summary>The whole start. gameData: the folders whose .cfg files are loaded (default the plug-ins' and the example's GameData).</summary>
+        /// <summary>The whole start. gameData: the folders whose .cfg files are loaded, relative to the repository or absolute
+        /// (default 001_MM3Nuke/GameData and example/GameData); gameDir: the game folder (default under the temp folder).</summary>
         public static Session Start(string gameDir = null, string[] gameData = null, string repoDir = null)
         {
             var s = new Session { shownLog = Host.Log.Count, shownMsgs = ScreenMessages.Posted.Count };
@@ -77,7 +78,7 @@ namespace MM3Example
                 FlightInputHandler.state = new FlightCtrlState();
                 s.RepoDir = repoDir ?? FindRepo();
                 s.GameDir = Path.GetFullPath(gameDir ?? Path.Combine(Path.GetTempPath(), "mm3-example-game"));
-                s.Load(gameData ?? new[] { Path.Combine(s.RepoDir, "001_MM3Nuke", "GameData"), Path.Combine(s.RepoDir, "example", "GameData") });
+                s.Load((gameData ?? new[] { "001_MM3Nuke/GameData", "example/GameData" }).Select(d => Path.Combine(s.RepoDir, d)));
                 s.LoadingScreen();
                 s.World();
                 s.SpaceCentre();
@@ -88,9 +89,11 @@ namespace MM3Example
             return s;
         }
 
-        static string FindRepo()
+        /// <summary>The repository folder: above the working directory, the program, or where it was built.</summary>
+        public static string FindRepo()
         {
-            foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory })
+            string built = typeof(Session).Assembly.GetCustomAttributes<AssemblyMetadataAttribute>().FirstOrDefault(x => x.Key == "RepoDir")?.Value;
+            foreach (string start in new[] { Directory.GetCurrentDirectory(), AppContext.BaseDirectory, built }.Where(x => x != null))
                 for (var d = new DirectoryInfo(start); d != null; d = d.Parent)
                     if (Directory.Exists(Path.Combine(d.FullName, "example", "GameData")) && Directory.Exists(Path.Combine(d.FullName, "001_MM3Nuke")))
                         return d.FullName;
@@ -342,7 +345,7 @@ namespace MM3Example
             foreach (ConfigNode pn in vn.GetNodes("PART"))
             {
                 Part p = MakePart(pn.GetValue("name"));
-                int.TryParse(pn.GetValue("stage"), NumberStyles.Integer, Inv, out p.inverseStage);
+                if (int.TryParse(pn.GetValue("stage"), NumberStyles.Integer, Inv, out int stage)) p.inverseStage = stage;
                 Vector3d o = ParseV(pn.GetValue("offset"));
                 p.transform.localPosition = new Vector3((float)o.x, (float)o.y, (float)o.z);
                 foreach (ConfigNode rn in pn.GetNodes("RESOURCE"))
@@ -566,9 +569,10 @@ namespace MM3Example
                 BaseEvent e = m.Events.FirstOrDefault(x => Named(x.guiName, x.name, want));
                 if (e != null)
                 {
+                    string was = Plain(e.guiName);
                     e.Invoke();
                     Host.Frame();
-                    return "did " + Label(p) + " " + Plain(e.guiName) + "\n";
+                    return "did " + Label(p) + " " + was + (Plain(e.guiName) != was ? " (now reads: " + Plain(e.guiName) + ")" : "") + "\n";
                 }
                 BaseAction act = m.Actions.FirstOrDefault(x => Named(x.guiName, x.name, want));
                 if (act != null)
@@ -588,7 +592,8 @@ namespace MM3Example
             List<Vessel> named = FlightGlobals.Vessels.Where(v => string.Equals(v.vesselName, spec, StringComparison.OrdinalIgnoreCase)).ToList();
             if (named.Count > 0) return named[0];
             Part p = FindPart(spec, out error);
-            if (p != null && p.vessel == null) error = "error: " + spec + " is on no vessel\n";
+            if (p == null) error = "error: no vessel or part '" + spec + "' (vessels: " + string.Join(", ", FlightGlobals.Vessels.Select(v => v.vesselName).Distinct()) + ")\n";
+            else if (p.vessel == null) error = "error: " + spec + " is on no vessel\n";
             return p != null ? p.vessel : null;
         }
 
@@ -633,7 +638,7 @@ namespace MM3Example
                 }
             }
             o.Append("-- messages --\n");
-            for (; shownMsgs < ScreenMessages.Posted.Count; shownMsgs++) o.Append("MSG ").Append(ScreenMessages.Posted[shownMsgs]).Append('\n');
+            for (; shownMsgs < ScreenMessages.Posted.Count; shownMsgs++) o.Append("MSG ").Append(Plain(ScreenMessages.Posted[shownMsgs])).Append('\n');
             for (; shownLog < Host.Log.Count; shownLog++) o.Append("LOG ").Append(Host.Log[shownLog]).Append('\n');
             return o.ToString();
         }
