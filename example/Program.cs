@@ -106,6 +106,8 @@ namespace MM3Example
             foreach (string dir in folders.Where(Directory.Exists))
                 foreach (string f in Directory.GetFiles(dir, "*.cfg", SearchOption.AllDirectories).OrderBy(x => x, StringComparer.Ordinal))
                     GameDatabase.Instance.LoadFile(f);
+            // The game's own sound the jet flames play (the art is missing: a blank clip).
+            GameDatabase.Instance.databaseAudio.Add(AudioClip.Create("Squad/Sounds/sound_rocket_mini", 1, 1, 44100, false));
         }
 
         // 2. The loading screen: Instantly add-ons, frames until they have put their loaders in, then each loader in turn.
@@ -204,7 +206,7 @@ namespace MM3Example
             Silo = BuildSilo();
             Parts = new List<Part>();
             var vessels = new List<Vessel>();
-            if (save == null) vessels.Add(Vessel = BuildMissile());
+            if (save == null) { vessels.Add(Vessel = BuildMissile()); BuildSite(vessels); }
             else foreach (ConfigNode vn in save.GetNodes("VESSEL")) vessels.Add(Restore(vn));
             int active = save != null && int.TryParse(save.GetValue("active"), out int a) && a >= 0 && a < vessels.Count ? a : 0;
             if (save != null && vessels.Count > 0) Vessel = vessels[active];
@@ -250,6 +252,20 @@ namespace MM3Example
                 if (name == "mm3silo_mask") t.gameObject.AddComponent<MeshRenderer>();
             }
             return root;
+        }
+
+        /// <summary>Others at the site for a blast to reach: a truck 800 m east of LF-10, loaded, and one 2.5 km south, unloaded (out of physics range, as the game keeps it).</summary>
+        void BuildSite(List<Vessel> vessels)
+        {
+            foreach (var (name, north, east, loaded) in new[] { ("LF-10 Site Truck", 0.0, 800.0, true), ("LF-09 Site Truck", -2500.0, 0.0, false) })
+            {
+                double lat = PadLat + north / 111195.0, lon = PadLon + east / (111195.0 * Math.Cos(PadLat * Math.PI / 180));
+                Vessel v = Vessel.Create(name, MakePart("LF10-Truck"), Body, Body.GetWorldSurfacePosition(lat, lon, Body.TerrainAltitude(lat, lon) + 1.5), Vector3d.zero, Vessel.Situations.LANDED);
+                v.SetRotation(Quaternion.LookRotation(North(lat, lon), Up(lat, lon)), true);
+                v.loaded = loaded;
+                v.UpdateState();
+                vessels.Add(v);
+            }
         }
 
         Part MakePart(string name)
@@ -301,6 +317,7 @@ namespace MM3Example
                 ConfigNode vn = root.AddNode("VESSEL");
                 vn.AddValue("name", v.vesselName);
                 vn.AddValue("situation", v.situation.ToString());
+                vn.AddValue("loaded", v.loaded.ToString());
                 vn.AddValue("position", V(v.GetWorldPos3D()));
                 vn.AddValue("velocity", V(v.velocity));
                 Quaternion q = v.transform.rotation;
@@ -369,6 +386,7 @@ namespace MM3Example
             Vessel v = Vessel.Create(vn.GetValue("name"), parts[0], Body, ParseV(vn.GetValue("position")), ParseV(vn.GetValue("velocity")), sit);
             float[] q = vn.GetValue("rotation").Split(',').Select(x => float.Parse(x, Inv)).ToArray();
             v.SetRotation(new Quaternion(q[0], q[1], q[2], q[3]), true);
+            v.loaded = vn.GetValue("loaded") != "False";
             v.UpdateState();
             return v;
         }
@@ -401,7 +419,7 @@ namespace MM3Example
             finally { Console.SetOut(console); }
         }
 
-        const string Help = "commands: show | toolbar | click TEXT | type N TEXT | clickat X Y | key KEYS (alt+n, alt+shift+n) | set PART FIELD VALUE"
+        const string Help = "commands: show | toolbar | click TEXT (TEXT#N: the N-th; #N alone: the N-th without caption) | type N TEXT | clickat X Y | key KEYS (alt+n, alt+shift+n) | set PART FIELD VALUE"
             + " | do PART NAME | wait SECONDS | place VESSEL ALT VSPEED | decouple PART | save FILE | load FILE | quit\n"
             + "PART is a part name with #N for the N-th of several (MM3-Mk12A#2); VESSEL a part, a vessel name or 'active'.\n";
 
@@ -419,8 +437,10 @@ namespace MM3Example
                     Host.Frame();
                     return "toolbar button " + (b.IsOn ? "on" : "off") + "\n";
                 case "click":
-                    if (rest.Length == 0) return "error: click TEXT\n";
-                    Host.Click(rest);
+                    Match cm = Regex.Match(rest, @"^(.*)#(\d+)$");
+                    int nth = cm.Success ? int.Parse(cm.Groups[2].Value, Inv) : 1;
+                    if (rest.Length == 0 || nth < 1) return "error: click TEXT or click TEXT#N\n";
+                    Host.Click(cm.Success ? cm.Groups[1].Value.TrimEnd() : rest, nth);
                     Host.Frame();
                     if (Host.ClickPending) { Host.CancelInput(); return "error: no such control: " + rest + "\n"; }
                     Host.Frame();
@@ -506,7 +526,7 @@ namespace MM3Example
         static string Plain(string s) => Regex.Replace(s ?? "", "<[^>]*>", "");
 
         static bool Named(string gui, string name, string want) =>
-            string.Equals(Plain(gui), want, StringComparison.OrdinalIgnoreCase) || string.Equals(name, want, StringComparison.OrdinalIgnoreCase);
+            string.Equals(Plain(gui), want, StringComparison.OrdinalIgnoreCase) || string.Equals(name, want.Replace(" ", ""), StringComparison.OrdinalIgnoreCase);
 
         /// <summary>A field's value as the part action window shows it (option display, toggle text, guiFormat and guiUnits).</summary>
         static string Format(BaseField f, object host)
@@ -624,10 +644,15 @@ namespace MM3Example
             o.Append("-- parts --\n");
             foreach (Vessel v in FlightGlobals.Vessels)
             {
-                o.AppendFormat(Inv, "{0} ({1}, {2:F0} m, {3:F0} m/s)\n", v.vesselName, v.situation, v.altitude, v.srfSpeed);
+                o.AppendFormat(Inv, "{0} ({1}, {2:F0} m, {3:F0} m/s{4})\n", v.vesselName, v.situation, v.altitude, v.srfSpeed, v.loaded ? "" : ", unloaded");
                 foreach (Part p in Parts.Where(q => q != null && q.vessel == v))
                 {
                     o.Append("  ").Append(Label(p)).Append(": ").Append(Plain(p.partInfo != null ? p.partInfo.title : p.name)).Append('\n');
+                    if (p.Modules.Count > 0) o.Append("    modules: ").Append(string.Join(", ", p.Modules.Select(m => m.GetType().Name))).Append('\n');
+                    string hidden = string.Join(", ", p.GetComponentsInChildren<Transform>(true).Where(t => !t.gameObject.activeSelf).Select(t => t.name).Distinct());
+                    if (hidden.Length > 0) o.Append("    model hidden: ").Append(hidden).Append('\n');
+                    if (p.forces.Count > 0) o.AppendFormat(Inv, "    pushed: {0} steps, peak {1:F1} kN\n", p.forces.Count, p.forces.Max(f => f.magnitude));
+                    if (p.thermalFlux > 0) o.AppendFormat(Inv, "    heated: {0:F0} kJ\n", p.thermalFlux * TimeWarp.fixedDeltaTime);
                     foreach (PartModule m in p.Modules)
                     {
                         foreach (BaseField f in m.Fields.Where(f => f.guiActive))
@@ -637,6 +662,20 @@ namespace MM3Example
                     }
                 }
             }
+            string gone = string.Join(", ", Parts.Where(q => q == null).Select(q => Label(q) + (q.exploded ? " (blown up)" : "")));
+            if (gone.Length > 0) o.Append("destroyed: ").Append(gone).Append('\n');
+            o.Append("-- scene --\n");
+            o.Append("buildings: ").Append(string.Join(", ", Object.FindObjectsOfType<DestructibleBuilding>().Select(b => b.name + (b.IsIntact ? " intact" : " demolished")))).Append('\n');
+            FlightCamera fc = FlightCamera.fetch;
+            if (fc != null)
+                o.AppendFormat(Inv, "camera: on {0}, {1:F0} m, pitch {2:F2}, shake {3:F2} deg\n", fc.Target != null ? fc.Target.name : "nothing", fc.Distance, fc.camPitch,
+                    Vector3.Angle(fc.mainCamera.renderedRotation * Vector3.forward, fc.mainCamera.transform.forward));
+            string lights = string.Join(", ", Object.FindObjectsOfType<Light>().Where(l => l.enabled && l.intensity > 0).Select(l => l.name + " " + l.intensity.ToString("F2", Inv)));
+            if (lights.Length > 0) o.Append("lights: ").Append(lights).Append('\n');
+            string sound = string.Join(", ", Object.FindObjectsOfType<AudioSource>().Where(x => x.isPlaying).Select(x => (x.clip != null ? x.clip.name : x.name) + " " + x.volume.ToString("F2", Inv)));
+            if (sound.Length > 0) o.Append("sound: ").Append(sound).Append('\n');
+            ParticleSystem[] ps = Object.FindObjectsOfType<ParticleSystem>().Where(x => x.particleCount > 0).ToArray();
+            if (ps.Length > 0) o.AppendFormat(Inv, "particles: {0} in {1} systems\n", ps.Sum(x => x.particleCount), ps.Length);
             o.Append("-- messages --\n");
             for (; shownMsgs < ScreenMessages.Posted.Count; shownMsgs++) o.Append("MSG ").Append(Plain(ScreenMessages.Posted[shownMsgs])).Append('\n');
             for (; shownLog < Host.Log.Count; shownLog++) o.Append("LOG ").Append(Host.Log[shownLog]).Append('\n');

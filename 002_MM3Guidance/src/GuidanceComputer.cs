@@ -1139,7 +1139,7 @@ namespace MM3Guidance
             // Range is checked against the centroid of all enabled targets.
             Geo.Centroid(ActiveTargets(), out lat, out lon);
             if (Geo.Distance(Body.Radius, vessel.latitude, vessel.longitude, lat, lon) < MinRange)
-                return "Target too close (180 km minimum).";
+                return "Target too close (" + Geo.FormatDistance(MinRange) + " minimum).";
             return null;
         }
 

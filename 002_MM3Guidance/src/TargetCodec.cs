@@ -58,10 +58,9 @@ namespace MM3Guidance
             if (f.Length < 3 || f.Length > 4) return null;
             string on = f[0].Trim();
             if (on != "0" && on != "1") return null;
-            TargetPoint t = new TargetPoint { enabled = on == "1" };
-            if (!double.TryParse(f[1], NumberStyles.Float, CultureInfo.InvariantCulture, out t.lat)
-                || !double.TryParse(f[2], NumberStyles.Float, CultureInfo.InvariantCulture, out t.lon))
-                return null;
+            // The window's own rule: off-globe, NaN or infinite coordinates make no usable row.
+            TargetPoint t = new TargetPoint { enabled = on == "1", latText = f[1], lonText = f[2] };
+            if (!t.ParseText()) return null;
             if (f.Length == 4)
             {
                 t.name = Unescape(f[3]);

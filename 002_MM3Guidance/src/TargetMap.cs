@@ -97,8 +97,9 @@ namespace MM3Guidance
                 Vector2 p = e.mousePosition;
                 if (p.x >= MapX && p.x < MapX + MapW && p.y >= MapY && p.y < MapY + MapH)
                 {
-                    double lon = (p.x - MapX) / MapW * 360.0 - 180.0;
-                    double lat = 90.0 - (p.y - MapY) / MapH * 180.0;
+                    // In double, so a click on a whole pixel gives a whole half degree.
+                    double lon = (p.x - MapX) / (double)MapW * 360.0 - 180.0;
+                    double lat = 90.0 - (p.y - MapY) / (double)MapH * 180.0;
                     e.Use();
                     if (onPick != null) onPick(row, lat, lon);
                 }

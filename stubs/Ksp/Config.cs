@@ -235,7 +235,10 @@ public class GameDatabase : LoadingSystem
 
     public ConfigNode[] GetConfigNodes(string typeName) => configs.Where(c => c.type == typeName).Select(c => c.config).ToArray();
 
-    public AudioClip GetAudioClip(string url) => null;
+    /// <summary>The sounds the host loaded, each named by its url under GameData.</summary>
+    public List<AudioClip> databaseAudio = new List<AudioClip>();
+
+    public AudioClip GetAudioClip(string url) => databaseAudio.Find(c => c != null && c.name == url);
 }
 
 public class LoadingScreen : MonoBehaviour

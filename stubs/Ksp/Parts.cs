@@ -537,7 +537,14 @@ public class Part : MonoBehaviour
         Destroy(gameObject);
     }
 
-    public void explode() => Die();
+    /// <summary>Host-side: set when the part went by explode() rather than Die().</summary>
+    public bool exploded;
+
+    public void explode()
+    {
+        exploded = true;
+        Die();
+    }
 
     /// <summary>Activates the part as staging would: OnActive on every module.</summary>
     public void force_activate()

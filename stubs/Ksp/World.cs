@@ -611,6 +611,16 @@ public class TimeWarp : MonoBehaviour
         index = 0;
     }
 
+    /// <summary>The player's warp keys, as the game reads them: '.' faster, ',' slower; with Alt held, physics warp.</summary>
+    void Update()
+    {
+        bool up = Input.GetKeyDown(KeyCode.Period);
+        if (!up && !Input.GetKeyDown(KeyCode.Comma)) return;
+        Modes m = Input.GetKey(KeyCode.LeftAlt) || Input.GetKey(KeyCode.RightAlt) ? Modes.LOW : Modes.HIGH;
+        if (m != Mode) { Mode = m; index = 0; }
+        SetRate(index + (up ? 1 : -1), false);
+    }
+
     static float[] Rates => fetch == null ? new float[] { 1 } : fetch.Mode == Modes.LOW ? fetch.physicsWarpRates : fetch.warpRates;
     public static Modes WarpMode => fetch != null ? fetch.Mode : Modes.HIGH;
     public static int CurrentRateIndex => index;
@@ -646,7 +656,9 @@ public class FlightCamera : MonoBehaviour
     void Awake()
     {
         fetch = this;
-        mainCamera = gameObject.AddComponent<Camera>();
+        // As in the game, the main flight camera is the child "Camera 00".
+        mainCamera = new GameObject("Camera 00").AddComponent<Camera>();
+        mainCamera.transform.SetParent(transform, false);
     }
 
     public void SetDistanceImmediate(float dist)

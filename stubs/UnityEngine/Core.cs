@@ -301,7 +301,7 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32,
+        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Comma = 44, Period = 46,
         Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
         A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
         RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308, AltGr = 313,
@@ -463,8 +463,20 @@ namespace UnityEngine
 
     public static class Resources
     {
-        /// <summary>The art is missing: always null.</summary>
-        public static Object Load(string path) => null;
+        static readonly Dictionary<string, GameObject> effects = new Dictionary<string, GameObject>();
+
+        /// <summary>The art is missing: null, except the game's stock effect prefabs ("Effects/..."), each a blank inactive GameObject.</summary>
+        public static Object Load(string path)
+        {
+            if (path == null || !path.StartsWith("Effects/", StringComparison.Ordinal)) return null;
+            if (!effects.TryGetValue(path, out GameObject go) || go == null)
+            {
+                go = new GameObject(path.Substring(8));
+                go.SetActive(false);
+                effects[path] = go;
+            }
+            return go;
+        }
     }
 
     public static class Screen
@@ -503,6 +515,7 @@ namespace UnityEngine
             foreach (var co in coroutines.ToArray())
                 if (co.frame < frame && coroutines.Contains(co) && !Step(co)) coroutines.Remove(co);
             Phase("LateUpdate");
+            Camera.Render();
             BeginGui();
             Phase("OnGUI");
             EndGui();

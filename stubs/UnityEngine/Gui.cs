@@ -131,15 +131,16 @@ namespace UnityEngine
         private static bool inWindow;
 
         private static string clickText, typedText;
-        private static int typedField;
+        private static int typedField, clickOccurrence, clickSeen;
         private static Vector2? clickPoint;
         private static bool inputFresh, inputLive;
 
         /// <summary>Whether the last Click has not yet been taken by a button or toggle.</summary>
         public static bool ClickPending => clickText != null;
 
-        /// <summary>In the next OnGUI pass the first enabled button or toggle whose caption starts with text is clicked.</summary>
-        public static void Click(string text) { clickText = text; inputFresh = true; }
+        /// <summary>In the next OnGUI pass the occurrence-th enabled button or toggle whose caption starts with text
+        /// (an empty text: whose caption is empty) is clicked.</summary>
+        public static void Click(string text, int occurrence = 1) { clickText = text; clickOccurrence = occurrence; inputFresh = true; }
 
         /// <summary>In the next OnGUI pass text field n (counted from 1 in draw order) returns text.</summary>
         public static void Type(int n, string text) { typedField = n; typedText = text; inputFresh = true; }
@@ -158,7 +159,7 @@ namespace UnityEngine
         {
             rows = new List<string>();
             line = null;
-            rowDepth = fieldCount = 0;
+            rowDepth = fieldCount = clickSeen = 0;
             inWindow = false;
             inputLive = inputFresh;
             inputFresh = false;
@@ -231,7 +232,9 @@ namespace UnityEngine
 
         private static bool TakeClick(string caption)
         {
-            if (!inputLive || clickText == null || !GUI.enabled || !(caption ?? "").StartsWith(clickText, StringComparison.Ordinal)) return false;
+            if (!inputLive || clickText == null || !GUI.enabled) return false;
+            if (clickText.Length == 0 ? !string.IsNullOrEmpty(caption) : !(caption ?? "").StartsWith(clickText, StringComparison.Ordinal)) return false;
+            if (++clickSeen < clickOccurrence) return false;
             clickText = null;
             return true;
         }

@@ -468,7 +468,6 @@ namespace UnityEngine
         private bool paused;
 
         public AudioClip clip { get; set; }
-        public bool isPlaying { get; private set; }
         public bool loop { get; set; }
         public bool playOnAwake { get; set; } = true;
         public float volume { get; set; } = 1f;
@@ -480,10 +479,16 @@ namespace UnityEngine
         public float maxDistance { get; set; } = 500f;
         public AudioRolloffMode rolloffMode { get; set; }
 
-        public void Play() { isPlaying = true; paused = false; }
-        public void Stop() { isPlaying = false; paused = false; }
-        public void Pause() { if (isPlaying) { isPlaying = false; paused = true; } }
-        public void UnPause() { if (paused) { isPlaying = true; paused = false; } }
+        private bool playing;
+        private float started;
+
+        /// <summary>A clip that is not looped stops when its length has played (paused time not counted).</summary>
+        public bool isPlaying => playing && (loop || clip == null || clip.frequency <= 0 || Time.time - started < (float)clip.samples / clip.frequency);
+
+        public void Play() { playing = true; paused = false; started = Time.time; }
+        public void Stop() { playing = false; paused = false; }
+        public void Pause() { if (isPlaying) { playing = false; paused = true; started = Time.time - started; } }
+        public void UnPause() { if (paused) { playing = true; paused = false; started = Time.time - started; } }
     }
 
     public enum LightType { Spot = 0, Directional = 1, Point = 2 }
@@ -513,6 +518,21 @@ namespace UnityEngine
         public static Camera mainCam;
 
         public static Camera main => mainCam;
+
+        /// <summary>Host-side: the rotation the camera rendered the last frame with (between onPreCull and onPostRender).</summary>
+        public Quaternion renderedRotation = Quaternion.identity;
+
+        /// <summary>The render step of a frame: nothing is drawn, but each enabled camera gets its callbacks.</summary>
+        internal static void Render()
+        {
+            foreach (Camera c in FindObjectsOfType<Camera>())
+            {
+                if (!c.enabled) continue;
+                onPreCull?.Invoke(c);
+                c.renderedRotation = c.transform.rotation;
+                onPostRender?.Invoke(c);
+            }
+        }
 
         /// <summary>Pinhole projection, 60° vertical field over the screen; z is the distance along forward (negative behind).</summary>
         public Vector3 WorldToScreenPoint(Vector3 position)
