@@ -652,7 +652,7 @@ namespace MM3Example
                     string hidden = string.Join(", ", p.GetComponentsInChildren<Transform>(true).Where(t => !t.gameObject.activeSelf).Select(t => t.name).Distinct());
                     if (hidden.Length > 0) o.Append("    model hidden: ").Append(hidden).Append('\n');
                     if (p.forces.Count > 0) o.AppendFormat(Inv, "    pushed: {0} steps, peak {1:F1} kN\n", p.forces.Count, p.forces.Max(f => f.magnitude));
-                    if (p.thermalFlux > 0) o.AppendFormat(Inv, "    heated: {0:F0} kJ\n", p.thermalFlux * TimeWarp.fixedDeltaTime);
+                    if (p.thermalFlux > 0) o.AppendFormat(Inv, "    heated: {0:F1} kJ\n", p.thermalFlux * TimeWarp.fixedDeltaTime);
                     foreach (PartModule m in p.Modules)
                     {
                         foreach (BaseField f in m.Fields.Where(f => f.guiActive))
