@@ -274,7 +274,22 @@ namespace MM3Example
             if (ap == null) throw new InvalidOperationException("no part config " + name);
             Part p = PartLoader.MakePart(ap);
             Parts.Add(p);
+            if (name == "MM3-PBV") PlacePorts(p);
             return p;
+        }
+
+        /// <summary>The bus's attitude ports where its model has them (the art is missing): four jets 0.3 m over the centre
+        /// blowing outward (pitch, yaw), four round it blowing sideways (roll); each pushes against its up axis.</summary>
+        static void PlacePorts(Part bus)
+        {
+            Transform[] jets = bus.FindModelTransforms("RCSthruster");
+            for (int i = 0; i < jets.Length; i++)
+            {
+                double a = i % 4 * Math.PI / 2;
+                var radial = new Vector3((float)Math.Cos(a), 0, (float)Math.Sin(a));
+                jets[i].localPosition = radial * 0.6f + (i < 4 ? Vector3.up * 0.3f : Vector3.zero);
+                jets[i].localRotation = Quaternion.FromToRotation(Vector3.up, i < 4 ? radial : Vector3.Cross(Vector3.up, radial) * (i % 2 == 0 ? 1 : -1));
+            }
         }
 
         static void Link(Part child, Part parent)
@@ -419,7 +434,7 @@ namespace MM3Example
             finally { Console.SetOut(console); }
         }
 
-        const string Help = "commands: show | toolbar | click TEXT (TEXT#N: the N-th; #N alone: the N-th without caption) | type N TEXT | clickat X Y | key KEYS (alt+n, alt+shift+n) | set PART FIELD VALUE"
+        const string Help = "commands: show | toolbar | click TEXT (TEXT#N: the N-th; #N alone: the N-th without caption) | type N TEXT | clickat X Y | key KEYS (alt+n, alt+shift+n; period, comma: time warp, alt+period: physics warp) | set PART FIELD VALUE"
             + " | do PART NAME | wait SECONDS | place VESSEL ALT VSPEED | decouple PART | save FILE | load FILE | quit\n"
             + "PART is a part name with #N for the N-th of several (MM3-Mk12A#2); VESSEL a part, a vessel name or 'active'.\n";
 
