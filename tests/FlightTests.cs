@@ -279,4 +279,16 @@ public class FlightTests
         Assert.Equal(Math.Sqrt(0.5 * Mu / R), p.impactSpeed, 0);
         Assert.False(Ballistics.Predict(body, Vector3d.zero, top, new Vector3d(0, Math.Sqrt(Mu / (R + Apo)), 0), 270, 0.0219, false).valid);
     }
+
+    // G6 screen markers: the planned bus path is drawn over the flight view.
+    [Fact]
+    public void PlannedPathIsDrawnOnTheFlightView()
+    {
+        Session s = Start();
+        Do(s, "wait 0.1");
+        int without = Host.TexturesDrawn;
+        Gc().busPath = Enumerable.Range(0, 20).Select(i => new Vector3d(Session.PadLat + i * 0.0005, Session.PadLon, 100)).ToList();
+        Do(s, "wait 0.1");
+        Assert.True(Host.TexturesDrawn > without, without + " → " + Host.TexturesDrawn);
+    }
 }

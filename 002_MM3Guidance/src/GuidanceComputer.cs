@@ -2534,9 +2534,9 @@ namespace MM3Guidance
         {
             Part rv = CurrentRV();
             if (rv == null || rv.vessel != vessel) return Vector3d.zero;
-            // Uses the nose push measured on an earlier release, when there is one.
+            // Uses the nose and outward pushes measured on an earlier release, when there are any.
             double nose = kickNose;
-            double radial = 0;
+            double radial = double.IsNaN(kickRadial) ? 0 : kickRadial;
             if (double.IsNaN(nose))
             {
                 ModuleDecouple decoupler = rv.FindModuleImplementing<ModuleDecouple>();

@@ -356,6 +356,7 @@ namespace MM3Guidance
                 if (ToScreen(body, t.lat, t.lon, terrain, out p))
                     Crosshair(p, ColTarget, string.Format("{0} ({1})", t.name, i + 1));
             }
+            DrawPath(body, gc.busPath, ColPath);
         }
 
         /// <summary>

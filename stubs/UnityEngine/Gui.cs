@@ -79,7 +79,7 @@ namespace UnityEngine
         }
 
         public static void DragWindow(Rect position) { }
-        public static void DrawTexture(Rect position, Texture image) { }
+        public static void DrawTexture(Rect position, Texture image) => Host.TexturesDrawn++;
 
         /// <summary>A label placed on the screen (a marker): a row "(x,y) text".</summary>
         public static void Label(Rect position, string text, GUIStyle style) =>
@@ -125,6 +125,9 @@ namespace UnityEngine
         /// <summary>The rows drawn in the last frame's OnGUI pass.</summary>
         public static List<string> GuiRows { get; private set; } = new List<string>();
 
+        /// <summary>Textures drawn with GUI.DrawTexture in the current or last OnGUI pass.</summary>
+        public static int TexturesDrawn;
+
         private static List<string> rows = new List<string>();
         private static List<string> line;     // the open horizontal group, if any
         private static int rowDepth, fieldCount, windowRows;
@@ -159,7 +162,7 @@ namespace UnityEngine
         {
             rows = new List<string>();
             line = null;
-            rowDepth = fieldCount = clickSeen = 0;
+            rowDepth = fieldCount = clickSeen = TexturesDrawn = 0;
             inWindow = false;
             inputLive = inputFresh;
             inputFresh = false;
