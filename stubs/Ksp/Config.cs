@@ -22,21 +22,9 @@ public class ConfigNode
         }
     }
 
-    public class ValueList : List<Value>
-    {
-    }
-
-    public class ConfigNodeList : List<ConfigNode>
-    {
-    }
-
     public string name;
-    public ValueList values { get; } = new ValueList();
-    public ConfigNodeList nodes { get; } = new ConfigNodeList();
-
-    public ConfigNode() : this("")
-    {
-    }
+    public List<Value> values { get; } = new List<Value>();
+    public List<ConfigNode> nodes { get; } = new List<ConfigNode>();
 
     public ConfigNode(string name)
     {
@@ -44,8 +32,6 @@ public class ConfigNode
     }
 
     public void AddValue(string name, string value) => values.Add(new Value(name, value ?? ""));
-
-    public bool HasValue(string name) => values.Exists(v => v.name == name);
 
     public string GetValue(string name) => values.Find(v => v.name == name)?.value;
 
@@ -78,8 +64,6 @@ public class ConfigNode
     public ConfigNode GetNode(string name) => nodes.Find(n => n.name == name);
 
     public ConfigNode[] GetNodes(string name) => nodes.Where(n => n.name == name).ToArray();
-
-    public ConfigNode[] GetNodes() => nodes.ToArray();
 
     /// <summary>Parses .cfg text into a root node whose child nodes are the top-level nodes.</summary>
     public static ConfigNode Parse(string text)
@@ -144,15 +128,6 @@ public class ConfigNode
         return true;
     }
 
-    public override string ToString()
-    {
-        var sb = new StringBuilder();
-        sb.Append(name).Append('\n').Append("{\n");
-        WriteBody(sb, 1);
-        sb.Append("}\n");
-        return sb.ToString();
-    }
-
     private void WriteBody(StringBuilder sb, int depth)
     {
         string tab = new string('\t', depth);
@@ -173,17 +148,11 @@ public class UrlDir
 {
     public class UrlConfig
     {
-        public string type;
-        public string name;
-        public string url;
         public ConfigNode config { get; set; }
 
-        public UrlConfig(ConfigNode node, string url = "")
+        public UrlConfig(ConfigNode node)
         {
             config = node;
-            type = node.name;
-            name = node.GetValue("name") ?? node.name;
-            this.url = url;
         }
     }
 }
@@ -208,32 +177,20 @@ public class GameDatabase : LoadingSystem
     private static GameDatabase instance;
     private readonly List<UrlDir.UrlConfig> configs = new List<UrlDir.UrlConfig>();
 
-    public static GameDatabase Instance
-    {
-        get
-        {
-            if (instance == null)
-            {
-                instance = new GameObject("GameDatabase").AddComponent<GameDatabase>();
-            }
-            return instance;
-        }
-    }
-
-    public void Add(UrlDir.UrlConfig cfg) => configs.Add(cfg);
+    public static GameDatabase Instance => Host.Lazy(ref instance);
 
     /// <summary>Parses a .cfg file and adds each top-level node as a config of its node name's type.</summary>
     public void LoadFile(string path)
     {
         foreach (ConfigNode node in ConfigNode.Parse(File.ReadAllText(path)).nodes)
         {
-            Add(new UrlDir.UrlConfig(node, path));
+            configs.Add(new UrlDir.UrlConfig(node));
         }
     }
 
-    public UrlDir.UrlConfig[] GetConfigs(string typeName) => configs.Where(c => c.type == typeName).ToArray();
+    public UrlDir.UrlConfig[] GetConfigs(string typeName) => configs.Where(c => c.config.name == typeName).ToArray();
 
-    public ConfigNode[] GetConfigNodes(string typeName) => configs.Where(c => c.type == typeName).Select(c => c.config).ToArray();
+    public ConfigNode[] GetConfigNodes(string typeName) => GetConfigs(typeName).Select(c => c.config).ToArray();
 
     /// <summary>The sounds the host loaded, each named by its url under GameData.</summary>
     public List<AudioClip> databaseAudio = new List<AudioClip>();

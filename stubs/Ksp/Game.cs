@@ -10,12 +10,6 @@ public class EventVoid
     public delegate void OnEvent();
 
     private readonly List<OnEvent> handlers = new List<OnEvent>();
-    public string name;
-
-    public EventVoid(string name)
-    {
-        this.name = name;
-    }
 
     public void Add(OnEvent evt)
     {
@@ -38,9 +32,9 @@ public class EventVoid
 
 public static class GameEvents
 {
-    public static EventVoid onGamePause = new EventVoid("onGamePause");
-    public static EventVoid onGameUnpause = new EventVoid("onGameUnpause");
-    public static EventVoid onGUIApplicationLauncherReady = new EventVoid("onGUIApplicationLauncherReady");
+    public static EventVoid onGamePause = new EventVoid();
+    public static EventVoid onGameUnpause = new EventVoid();
+    public static EventVoid onGUIApplicationLauncherReady = new EventVoid();
 }
 
 public class Game
@@ -79,23 +73,7 @@ public static class KSPUtil
 public enum ScreenMessageStyle
 {
     UPPER_LEFT,
-    UPPER_CENTER,
-    UPPER_RIGHT,
-    LOWER_CENTER
-}
-
-public class ScreenMessage
-{
-    public string message;
-    public float duration;
-    public ScreenMessageStyle style;
-
-    public ScreenMessage(string message, float duration, ScreenMessageStyle style)
-    {
-        this.message = message;
-        this.duration = duration;
-        this.style = style;
-    }
+    UPPER_CENTER
 }
 
 public class ScreenMessages : MonoBehaviour
@@ -103,11 +81,10 @@ public class ScreenMessages : MonoBehaviour
     /// <summary>Host-side: every message posted, in order.</summary>
     public static List<string> Posted = new List<string>();
 
-    public static ScreenMessage PostScreenMessage(string message, float duration, ScreenMessageStyle style)
+    public static void PostScreenMessage(string message, float duration, ScreenMessageStyle style)
     {
         Console.WriteLine("[MSG] " + message);
         Posted.Add(message);
-        return new ScreenMessage(message, duration, style);
     }
 }
 
@@ -117,12 +94,8 @@ public class KSPAddon : Attribute
     public enum Startup
     {
         Instantly = -2,
-        EveryScene = -1,
-        MainMenu = 2,
         SpaceCentre = 5,
-        EditorAny = 6,
-        Flight = 7,
-        TrackingStation = 8
+        Flight = 7
     }
 
     public Startup startup;
@@ -144,12 +117,8 @@ namespace KSP.UI.Screens
         public enum AppScenes
         {
             NEVER = 0,
-            SPACECENTER = 1,
             FLIGHT = 2,
-            MAPVIEW = 4,
-            VAB = 8,
-            SPH = 16,
-            TRACKSTATION = 32
+            MAPVIEW = 4
         }
 
         private static ApplicationLauncher instance;
@@ -175,12 +144,6 @@ namespace KSP.UI.Screens
             ApplicationLauncherButton b = gameObject.AddComponent<ApplicationLauncherButton>();
             b.onTrue = onTrue;
             b.onFalse = onFalse;
-            b.onHover = onHover;
-            b.onHoverOut = onHoverOut;
-            b.onEnable = onEnable;
-            b.onDisable = onDisable;
-            b.visibleInScenes = visibleInScenes;
-            b.texture = texture;
             Buttons.Add(b);
             return b;
         }
@@ -197,9 +160,7 @@ namespace KSP.UI.Screens
 
     public class ApplicationLauncherButton : MonoBehaviour
     {
-        public Callback onTrue, onFalse, onHover, onHoverOut, onEnable, onDisable;
-        public ApplicationLauncher.AppScenes visibleInScenes;
-        public Texture texture;
+        public Callback onTrue, onFalse;
 
         public bool IsOn { get; private set; }
 

@@ -65,10 +65,10 @@ internal static class ModuleData
     /// <summary>Reads a module's atmosphereCurve and PROPELLANT nodes where the node has them.</summary>
     internal static void LoadInto(ConfigNode node, ref FloatCurve curve, ref List<Propellant> propellants)
     {
-        ConfigNode[] c = node.GetNodes("atmosphereCurve");
-        if (c != null && c.Length > 0) { curve = new FloatCurve(); curve.Load(c[0]); }
+        ConfigNode c = node.GetNode("atmosphereCurve");
+        if (c != null) { curve = new FloatCurve(); curve.Load(c); }
         ConfigNode[] p = node.GetNodes("PROPELLANT");
-        if (p != null && p.Length > 0) propellants = Propellant.Load(p);
+        if (p.Length > 0) propellants = Propellant.Load(p);
     }
 
     /// <summary>The resources a part's module draws name from: its own part's, else every part of the vessel holding it.</summary>
@@ -82,13 +82,8 @@ internal static class ModuleData
         return list;
     }
 
-    /// <summary>The part's model transforms named name; had when there is no part yet.</summary>
-    internal static List<Transform> Transforms(Part part, string name, List<Transform> had)
-    {
-        if (part == null) return had;
-        Transform[] t = part.FindModelTransforms(name);
-        return t != null ? new List<Transform>(t) : new List<Transform>();
-    }
+    /// <summary>The part's model transforms named name.</summary>
+    internal static List<Transform> Transforms(Part part, string name) => new List<Transform>(part.FindModelTransforms(name));
 }
 
 /// <summary>
@@ -101,7 +96,6 @@ public class ModuleEngines : PartModule
     [KSPField] public float maxThrust;
     [KSPField(isPersistant = true)] public float thrustPercentage = 100f;
     [KSPField] public string thrustVectorTransformName = "thrustTransform";
-    [KSPField] public bool throttleLocked;
     [KSPField(isPersistant = true)] public bool EngineIgnited;
     [KSPField(isPersistant = true)] public bool staged;
     public bool flameout;
@@ -115,10 +109,10 @@ public class ModuleEngines : PartModule
     public override void OnLoad(ConfigNode node)
     {
         ModuleData.LoadInto(node, ref atmosphereCurve, ref propellants);
-        thrustTransforms = ModuleData.Transforms(part, thrustVectorTransformName, thrustTransforms);
+        thrustTransforms = ModuleData.Transforms(part, thrustVectorTransformName);
     }
 
-    public override void OnStart(StartState state) => thrustTransforms = ModuleData.Transforms(part, thrustVectorTransformName, thrustTransforms);
+    public override void OnStart(StartState state) => thrustTransforms = ModuleData.Transforms(part, thrustVectorTransformName);
 
     public override void OnActive() => Activate();
 
@@ -142,7 +136,7 @@ public class ModuleEngines : PartModule
     internal void Step(float throttle, double atm, double dt)
     {
         if (!EngineIgnited) { finalThrust = 0f; return; }
-        currentThrottle = throttleLocked ? 1f : Math.Max(0f, Math.Min(1f, throttle));
+        currentThrottle = Math.Max(0f, Math.Min(1f, throttle));
         double want = maxThrust * currentThrottle * thrustPercentage / 100.0;
         if (want <= 0) { finalThrust = 0f; return; }
         double ispVac = atmosphereCurve.Evaluate(0f), isp = atmosphereCurve.Evaluate((float)atm);
@@ -207,7 +201,7 @@ public class ModuleRCS : PartModule
 
     void Bind()
     {
-        thrusterTransforms = ModuleData.Transforms(part, thrusterTransformName, thrusterTransforms);
+        thrusterTransforms = ModuleData.Transforms(part, thrusterTransformName);
         thrustForces = new float[thrusterTransforms.Count];
     }
 

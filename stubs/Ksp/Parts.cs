@@ -10,7 +10,6 @@ public enum PartStates
 {
     IDLE,
     ACTIVE,
-    DEACTIVATED,
     DEAD
 }
 
@@ -18,23 +17,8 @@ public enum PartStates
 public enum KSPActionGroup
 {
     None = 0,
-    Stage = 1,
-    Gear = 2,
-    Light = 4,
     RCS = 8,
-    SAS = 16,
-    Brakes = 32,
-    Abort = 64,
-    Custom01 = 128,
-    Custom02 = 256,
-    Custom03 = 512,
-    Custom04 = 1024,
-    Custom05 = 2048,
-    Custom06 = 4096,
-    Custom07 = 8192,
-    Custom08 = 16384,
-    Custom09 = 32768,
-    Custom10 = 65536
+    SAS = 16
 }
 
 public class KSPActionParam
@@ -46,7 +30,6 @@ public enum UI_Scene
 {
     None = 0,
     Flight = 1,
-    Editor = 2,
     All = 3
 }
 
@@ -78,12 +61,10 @@ public class KSPEvent : Attribute
 public class KSPAction : Attribute
 {
     public string guiName;
-    public KSPActionGroup actionGroup;
 
-    public KSPAction(string guiName, KSPActionGroup actionGroup = KSPActionGroup.None)
+    public KSPAction(string guiName)
     {
         this.guiName = guiName;
-        this.actionGroup = actionGroup;
     }
 }
 
@@ -250,14 +231,12 @@ public class BaseAction
 {
     public string name;
     public string guiName;
-    public KSPActionGroup actionGroup;
     private readonly Action<KSPActionParam> invoke;
 
-    public BaseAction(string name, string guiName, KSPActionGroup actionGroup, Action<KSPActionParam> invoke)
+    public BaseAction(string name, string guiName, Action<KSPActionParam> invoke)
     {
         this.name = name;
         this.guiName = guiName;
-        this.actionGroup = actionGroup;
         this.invoke = invoke;
     }
 
@@ -275,12 +254,10 @@ public class BaseActionList : List<BaseAction>
             if (a != null && ps.Length == 1 && ps[0].ParameterType == typeof(KSPActionParam))
             {
                 MethodInfo mi = m;
-                Add(new BaseAction(m.Name, a.guiName ?? m.Name, a.actionGroup, p => mi.Invoke(host, new object[] { p })));
+                Add(new BaseAction(m.Name, a.guiName ?? m.Name, p => mi.Invoke(host, new object[] { p })));
             }
         }
     }
-
-    public BaseAction this[string name] => Find(a => a.name == name);
 }
 
 public class PartModule : MonoBehaviour
@@ -289,10 +266,8 @@ public class PartModule : MonoBehaviour
     public enum StartState
     {
         None = 0,
-        Editor = 1,
         PreLaunch = 2,
         Landed = 4,
-        Docked = 8,
         Flying = 16,
         Splashed = 32,
         SubOrbital = 64,
@@ -331,7 +306,7 @@ public class PartModule : MonoBehaviour
     {
     }
 
-    /// <summary>Sets every [KSPField] found in the node (a sub-node for a field whose type has Load(ConfigNode)), then OnLoad.</summary>
+    /// <summary>Sets every [KSPField] found in the node, then OnLoad.</summary>
     public void Load(ConfigNode node)
     {
         foreach (BaseField f in Fields)
@@ -340,15 +315,6 @@ public class PartModule : MonoBehaviour
             if (v != null)
             {
                 f.SetValue(v, this);
-                continue;
-            }
-            ConfigNode sub = node.GetNode(f.name);
-            MethodInfo load = f.FieldInfo.FieldType.GetMethod("Load", new[] { typeof(ConfigNode) });
-            if (sub != null && load != null)
-            {
-                object target = f.GetValue(this) ?? Activator.CreateInstance(f.FieldInfo.FieldType);
-                load.Invoke(target, new object[] { sub });
-                f.FieldInfo.SetValue(this, target);
             }
         }
         OnLoad(node);
@@ -394,17 +360,7 @@ public class PartResourceLibrary : MonoBehaviour
     private static PartResourceLibrary instance;
     private readonly Dictionary<string, PartResourceDefinition> defs = new Dictionary<string, PartResourceDefinition>();
 
-    public static PartResourceLibrary Instance
-    {
-        get
-        {
-            if (instance == null)
-            {
-                instance = new GameObject("PartResourceLibrary").AddComponent<PartResourceLibrary>();
-            }
-            return instance;
-        }
-    }
+    public static PartResourceLibrary Instance => Host.Lazy(ref instance);
 
     public PartResourceDefinition GetDefinition(string name)
     {

@@ -1,6 +1,5 @@
 // Stand-in for KSP (not KSP's code): the double-precision Vector3d, written from the plug-ins' callers.
 using System;
-using System.Globalization;
 using UnityEngine;
 
 public struct Vector3d
@@ -64,6 +63,4 @@ public struct Vector3d
 
     public static implicit operator Vector3d(Vector3 v) => new Vector3d(v.x, v.y, v.z);
     public static implicit operator Vector3(Vector3d v) => new Vector3((float)v.x, (float)v.y, (float)v.z);
-
-    public override string ToString() => string.Format(CultureInfo.InvariantCulture, "[{0}, {1}, {2}]", x, y, z);
 }

@@ -105,7 +105,7 @@ public class PQS : MonoBehaviour
 
 public enum VesselType
 {
-    Debris, SpaceObject, Unknown, Probe, Relay, Rover, Lander, Ship, Plane, Station, Base, EVA, Flag
+    Debris, SpaceObject, Probe, Ship
 }
 
 /// <summary>Load and pack distances per situation.</summary>
@@ -133,12 +133,11 @@ public class VesselPrecalculate : MonoBehaviour
 
 public class VesselAutopilot
 {
-    public enum AutopilotMode { StabilityAssist, Prograde, Retrograde, Normal, Antinormal, RadialIn, RadialOut, Target, AntiTarget, Maneuver }
+    public enum AutopilotMode { StabilityAssist }
 
     public class VesselSAS
     {
-        /// <summary>Host side: the last rotation locked.</summary>
-        public Quaternion lockedRotation { get; private set; } = Quaternion.identity;
+        public Quaternion lockedRotation;
         public void LockRotation(Quaternion rotation) => lockedRotation = rotation;
     }
 
@@ -270,7 +269,7 @@ public class Orbit
 public class Vessel : MonoBehaviour
 {
     public enum Situations { LANDED = 1, SPLASHED = 2, PRELAUNCH = 4, FLYING = 8, SUB_ORBITAL = 16, ORBITING = 32, ESCAPING = 64, DOCKED = 128 }
-    public enum State { INACTIVE, ACTIVE, DEAD }
+    public enum State { ACTIVE, DEAD }
     static uint lastPid;
 
     public string vesselName;
@@ -294,7 +293,6 @@ public class Vessel : MonoBehaviour
     public Vector3 CoM, MOI;
     Vector3d pos;
     Vector3 placed;
-    int gForceIgnore;
 
     public ActionGroupList ActionGroups { get; } = new ActionGroupList();
     public VesselAutopilot Autopilot { get; } = new VesselAutopilot();
@@ -389,7 +387,6 @@ public class Vessel : MonoBehaviour
     {
         if (state == State.DEAD) return;
         Sync();
-        if (gForceIgnore > 0) gForceIgnore--;
         FlightCtrlState s = ctrlState;
         s.pitch = s.yaw = s.roll = s.X = s.Y = s.Z = 0f;
         if (FlightInputHandler.state != null && this == FlightGlobals.ActiveVessel) s.mainThrottle = FlightInputHandler.state.mainThrottle;
@@ -489,7 +486,7 @@ public class Vessel : MonoBehaviour
         Place(pos + (before - RootPos()));
     }
 
-    public void IgnoreGForces(int frames) => gForceIgnore = Math.Max(gForceIgnore, frames);
+    public void IgnoreGForces(int frames) { }
 
     /// <summary>Kills its parts, unregisters and destroys it.</summary>
     public void Die()

@@ -12,7 +12,7 @@ namespace UnityEngine
     {
         static int nextId;
         internal static readonly List<Object> All = new List<Object>();
-        int id;
+        readonly int id;
         string objName;
         internal bool destroyed;
 
@@ -31,7 +31,6 @@ namespace UnityEngine
         public int GetInstanceID() => id;
         public override int GetHashCode() => id;
         public override bool Equals(object other) => (other == null || other is Object) && Same(this, other as Object);
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         static bool Same(Object x, Object y)
         {
@@ -59,20 +58,12 @@ namespace UnityEngine
         public static T[] FindObjectsOfType<T>() where T : Object =>
             All.OfType<T>().Where(o => !o.destroyed && (!(o is Component c) || (c.go != null && c.go.activeInHierarchy))).ToArray();
 
-        /// <summary>A GameObject or component: a new GameObject original.name + "(Clone)" at position/rotation, components not cloned.</summary>
-        public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object
+        /// <summary>A new GameObject original.name + "(Clone)" at position/rotation (components are not cloned).</summary>
+        public static GameObject Instantiate(GameObject original, Vector3 position, Quaternion rotation)
         {
-            if (original is GameObject || original is Component)
-            {
-                var go = new GameObject(original.name + "(Clone)");
-                go.transform.SetPositionAndRotation(position, rotation);
-                if (original is GameObject) return go as T;
-                return original is Transform ? go.transform as T : go.AddComponent(original.GetType()) as T;
-            }
-            var copy = (T)original.MemberwiseClone();
-            copy.id = ++nextId;
-            All.Add(copy);
-            return copy;
+            var go = new GameObject(original.name + "(Clone)");
+            go.transform.SetPositionAndRotation(position, rotation);
+            return go;
         }
     }
 
@@ -276,13 +267,13 @@ namespace UnityEngine
 
     public static class Time
     {
-        internal static double t, ft, real;
-        public static float deltaTime { get; internal set; } = 0.02f;
-        public static float fixedDeltaTime { get; set; } = 0.02f;
+        internal static double t;
+        public static float deltaTime => fixedDeltaTime;
+        public static float fixedDeltaTime => 0.02f;
         public static float unscaledDeltaTime => deltaTime;
         public static float time => (float)t;
-        public static float fixedTime => (float)ft;
-        public static float realtimeSinceStartup => (float)real;
+        public static float fixedTime => (float)t;
+        public static float realtimeSinceStartup => (float)t;
     }
 
     /// <summary>Prints to the console and keeps each line in Host.Log.</summary>
@@ -301,10 +292,8 @@ namespace UnityEngine
 
     public enum KeyCode
     {
-        None = 0, Backspace = 8, Tab = 9, Return = 13, Escape = 27, Space = 32, Comma = 44, Period = 46,
-        Alpha0 = 48, Alpha1, Alpha2, Alpha3, Alpha4, Alpha5, Alpha6, Alpha7, Alpha8, Alpha9,
-        A = 97, B, C, D, E, F, G, H, I, J, K, L, M, N, O, P, Q, R, S, T, U, V, W, X, Y, Z,
-        RightShift = 303, LeftShift = 304, RightControl = 305, LeftControl = 306, RightAlt = 307, LeftAlt = 308, AltGr = 313,
+        Comma = 44, Period = 46, Alpha0 = 48, N = 110,
+        RightShift = 303, LeftShift = 304, LeftControl = 306, RightAlt = 307, LeftAlt = 308, AltGr = 313,
     }
 
     /// <summary>Keys the host pressed for the current frame (Host.Press).</summary>
@@ -315,7 +304,7 @@ namespace UnityEngine
         public static bool GetKeyDown(KeyCode key) => held.Contains(key);
     }
 
-    public enum ForceMode { Force = 0, Impulse = 1, VelocityChange = 2, Acceleration = 5 }
+    public enum ForceMode { Force = 0, VelocityChange = 2 }
 
     /// <summary>A box collider in effect: host-side local <see cref="center"/> and <see cref="size"/> give the world bounds.</summary>
     public class Collider : Component
@@ -359,7 +348,7 @@ namespace UnityEngine
         public Mesh sharedMesh { get; set; }
     }
 
-    /// <summary>Stores velocities; forces are recorded in <see cref="forces"/> (a VelocityChange also changes velocity).</summary>
+    /// <summary>Stores velocities and records the forces (host-side: forces); only a VelocityChange has an effect (on velocity).</summary>
     public class Rigidbody : Component
     {
         public readonly List<Vector3> forces = new List<Vector3>();
@@ -504,9 +493,7 @@ namespace UnityEngine
         public static void Frame()
         {
             frame++;
-            float dt = Time.fixedDeltaTime;
-            Time.deltaTime = dt;
-            Time.t += dt; Time.ft += dt; Time.real += dt;
+            Time.t += Time.fixedDeltaTime;
             Input.held.Clear();
             Input.held.UnionWith(Input.next);
             Input.next.Clear();
@@ -550,8 +537,7 @@ namespace UnityEngine
             Input.held.Clear();
             Input.next.Clear();
             Physics.Reset();
-            Time.t = Time.ft = Time.real = 0;
-            Time.deltaTime = Time.fixedDeltaTime = 0.02f;
+            Time.t = 0;
             frame = 0;
             ResetGui();
         }
@@ -634,6 +620,9 @@ namespace UnityEngine
         }
 
         static bool Add(List<Object> list, Object o) { list.Add(o); return true; }
+
+        /// <summary>The component in slot; a new one on a GameObject named after its type when there is none or it was destroyed.</summary>
+        internal static T Lazy<T>(ref T slot) where T : Component => (Object)slot != null ? slot : slot = new GameObject(typeof(T).Name).AddComponent<T>();
 
         internal static void Write(string prefix, object message)
         {

@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public enum TextAnchor { UpperLeft = 0, MiddleLeft = 3 }
     public enum FontStyle { Normal = 0, Bold = 1 }
-    public enum EventType { MouseDown = 0, MouseUp = 1, Repaint = 7, Layout = 8, Used = 12 }
+    public enum EventType { MouseDown = 0, Repaint = 7, Used = 12 }
 
     public class Event
     {
@@ -31,30 +31,26 @@ namespace UnityEngine
         public GUIStyle(GUIStyle other)
         {
             if (other == null) return;
-            name = other.name;
             alignment = other.alignment;
             fontSize = other.fontSize;
             fontStyle = other.fontStyle;
             wordWrap = other.wordWrap;
-            richText = other.richText;
             normal = new GUIStyleState { textColor = other.normal.textColor };
         }
 
-        public string name { get; set; } = "";
         public TextAnchor alignment { get; set; }
         public int fontSize { get; set; }
         public FontStyle fontStyle { get; set; }
         public bool wordWrap { get; set; }
-        public bool richText { get; set; } = true;
         public GUIStyleState normal { get; set; } = new GUIStyleState();
 
-        /// <summary>A style named so in the current skin (such as "Button").</summary>
-        public static implicit operator GUIStyle(string str) => new GUIStyle { name = str };
+        /// <summary>A skin style by name, such as "Button": a plain style here.</summary>
+        public static implicit operator GUIStyle(string str) => new GUIStyle();
     }
 
     public class GUISkin : Object
     {
-        public GUIStyle label { get; set; } = new GUIStyle { name = "label", wordWrap = true };
+        public GUIStyle label { get; set; } = new GUIStyle { wordWrap = true };
     }
 
     public sealed class GUILayoutOption
@@ -168,7 +164,6 @@ namespace UnityEngine
             inputFresh = false;
             GUI.enabled = true;
             GUI.color = new Color(1f, 1f, 1f, 1f);
-            GUI.depth = 0;
             bool down = inputLive && clickPoint.HasValue;
             Event.current = new Event
             {
@@ -196,7 +191,6 @@ namespace UnityEngine
             inWindow = false;
             GUI.enabled = true;
             GUI.color = new Color(1f, 1f, 1f, 1f);
-            GUI.depth = 0;
             GUI.skin = null;
             Event.current = new Event();
         }

@@ -181,7 +181,7 @@ namespace UnityEngine
 
     public class AnimationCurve
     {
-        private float t0, v0, t1, v1;
+        public float t0, v0, t1, v1;
 
         public static AnimationCurve Linear(float timeStart, float valueStart, float timeEnd, float valueEnd) =>
             new AnimationCurve { t0 = timeStart, v0 = valueStart, t1 = timeEnd, v1 = valueEnd };
