@@ -321,6 +321,22 @@ public class NukeTests
         Assert.Contains(ring, p => p != null && p.forces.Count > 0);
     }
 
+    [Fact]
+    public void Glow_TwoCloudsAtOnceDoNotInflateTheAmbientLight()
+    {
+        Session s = Session.Start();
+        Color ambient = RenderSettings.ambientLight;
+        Vector3d at = Surface(s, 34.85, -120.40, 0, 0, 1500);
+        for (int i = 0; i < 2; i++)
+            NukeDetonation.Spawn(s.Body, at, 335.0, new NukeSettings { cloudLifetime = 4f, physicsEffects = false }, false);
+        Host.Run(0.5);
+        Assert.InRange(RenderSettings.ambientLight.maxColorComponent - ambient.maxColorComponent, 0f, 1.5f); // one cloud alone adds 0.56
+        Host.Run(4);
+        Assert.Empty(Detonations);
+        Color now = RenderSettings.ambientLight;
+        Assert.True(Math.Abs(now.r - ambient.r) + Math.Abs(now.g - ambient.g) + Math.Abs(now.b - ambient.b) < 1e-4f, $"{now.r} {now.g} {now.b}");
+    }
+
     [Theory]
     [InlineData(0.02, "20 t TNT")]
     [InlineData(0.5, "500 t TNT")]

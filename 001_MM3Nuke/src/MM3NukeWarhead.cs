@@ -325,7 +325,7 @@ namespace MM3Nuke
 		public bool armSwitch = true;
 
 		[KSPField(isPersistant = true, guiActive = false, guiActiveEditor = true, guiName = "Arm above apex", guiUnits = " m", guiFormat = "F0")]
-		[UI_FloatRange(scene = UI_Scene.Flight, minValue = 0f, maxValue = 70000f, stepIncrement = 1000f)]
+		[UI_FloatRange(scene = UI_Scene.All, minValue = 0f, maxValue = 70000f, stepIncrement = 1000f)]
 		public float armAltitude = 10000f;
 
 		[KSPField(isPersistant = true, guiActive = true, guiActiveEditor = true, guiName = "Cinematic camera")]

@@ -504,9 +504,10 @@ namespace MM3Nuke
 
             // ambient glow from the cloud's own emission, added on top of the scene's ambient
             Color prev = RenderSettings.ambientLight;
-            // If anything else changed the ambient since it was last written here, that value
-            // becomes the new base, so outside changes are kept rather than overwritten.
-            if (!ambientTouched || prev != ambientSet) ambientBase = prev;
+            // If anything else changed the ambient since it was last written here, that change
+            // is added to the base, so outside changes are kept rather than overwritten and this
+            // cloud's own earlier glow is not counted twice.
+            if (!ambientTouched) ambientBase = prev; else ambientBase += prev - ambientSet;
             Color add = col * (1.1f * lum * near);
             if (add.maxColorComponent > 0.002f)
             {

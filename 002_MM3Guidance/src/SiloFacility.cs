@@ -429,13 +429,14 @@ namespace MM3Guidance {
 					// The 5 cm padding catches near contacts. ComputePenetration then keeps only
 					// real overlaps, and seen reports each collider once, stopping at six.
 					foreach (Collider o in Physics.OverlapBox(b.center, b.extents + Vector3.one * 0.05f)) {
-						if (o.isTrigger || !seen.Add(o)) { continue; }
+						if (o.isTrigger || seen.Contains(o)) { continue; }
 						if (o.attachedRigidbody != null && o.attachedRigidbody.GetComponent<Part>() != null
 							&& o.attachedRigidbody.GetComponent<Part>().vessel == v) { continue; }
 						if (Physics.GetIgnoreCollision(c, o)) { continue; }
 						Vector3 d;
 						float dist;
 						if (!Physics.ComputePenetration(c, c.transform.position, c.transform.rotation, o, o.transform.position, o.transform.rotation, out d, out dist)) { continue; }
+						seen.Add(o);
 						found.Add(string.Format(CultureInfo.InvariantCulture, "{0} (layer {1}{2}, {3:F2} m into {4}, {5:F1} m over the pad)", o.name, o.gameObject.layer,
 							o.transform.IsChildOf(root) ? ", facility" : "", dist, p.partInfo != null ? p.partInfo.name : p.name, HeightOverPad(o.bounds.ClosestPoint(c.bounds.center))));
 						if (found.Count >= 6) { return string.Join("; ", found.ToArray()); }
