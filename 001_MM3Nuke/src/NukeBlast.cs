@@ -25,8 +25,8 @@ public class NukeBlast {
   Tmax=(float)(0.0417*System.Math.Pow(W,0.44));
   Tmin=(float)System.Math.Min(0.0025*System.Math.Sqrt(W),0.25*Tmax);
   ThermalFraction=Exo?0.6:(SurfaceBurst?0.18:0.35);
-  double blastJ=0.5*W*1e6*(SurfaceBurst?1.8:1.0);
-  blastKgCbrt=System.Math.Pow(blastJ,1.0/3.0);
+  double blastKg=0.5*W*1e6*(SurfaceBurst?1.8:1.0);
+  blastKgCbrt=System.Math.Pow(blastKg,1.0/3.0);
   pressureScaleCbrt=System.Math.Pow(System.Math.Max(AmbientKPa,0.01)/101.325,1.0/3.0);
   double ht=6000*System.Math.Pow(W,0.18);
   if(atmosphereTop>0) ht=System.Math.Min(ht,0.55*atmosphereTop);
@@ -66,8 +66,8 @@ public class NukeBlast {
   return OverpressureFree(d)*((groundTarget&&!SurfaceBurst)?1.6:1.0);
  }
  public double DynamicPressure(double dp){
-  double AtmoRho=System.Math.Max(AmbientKPa,0.01);
-  return 2.5*dp*dp/(7*AtmoRho+dp);
+  double p0=System.Math.Max(AmbientKPa,0.01);
+  return 2.5*dp*dp/(7*p0+dp);
  }
  public double PositivePhase(double d){
   double Z=d/(blastKgCbrt*10.0);
