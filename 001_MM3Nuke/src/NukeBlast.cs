@@ -15,7 +15,7 @@ public class NukeBlast {
   WScale=(float)System.Math.Pow(W,1.0/3.0);
   // Lower air pressure lets the fireball grow larger, clamped to 1..6. For example, 12.66 kPa
   // gives a ratio of 8 and a growth of 2.
-  double growth=Exo?6:System.Math.Min(6,System.Math.Max(1,System.Math.Pow(101.325/AmbientKPa,1.0/3.0)));
+  double growth=Exo?6:System.Math.Min(6,System.Math.Max(1,System.Math.Pow(NukeMath.SeaLevelKPa/AmbientKPa,1.0/3.0)));
   double reach=55*System.Math.Pow(W,0.4)*growth;
   // Bursts below 12% of the reach count as surface bursts, and their height is zeroed.
   SurfaceBurst=burstHeight<0.12*reach;
@@ -27,7 +27,7 @@ public class NukeBlast {
   ThermalFraction=Exo?0.6:(SurfaceBurst?0.18:0.35);
   double blastKg=0.5*W*1e6*(SurfaceBurst?1.8:1.0);
   blastKgCbrt=System.Math.Pow(blastKg,1.0/3.0);
-  pressureScaleCbrt=System.Math.Pow(System.Math.Max(AmbientKPa,0.01)/101.325,1.0/3.0);
+  pressureScaleCbrt=System.Math.Pow(System.Math.Max(AmbientKPa,0.01)/NukeMath.SeaLevelKPa,1.0/3.0);
   double ht=6000*System.Math.Pow(W,0.18);
   if(atmosphereTop>0) ht=System.Math.Min(ht,0.55*atmosphereTop);
   Htop=(float)System.Math.Max(ht,BurstHeight+2.5*Rmax);
