@@ -289,7 +289,7 @@ namespace MM3Nuke
 		{
 			float duration = near ? 32f : 28f;
 			// Near gives 1,411,200 sample frames and far gives 1,234,800.
-			int samples = (int)(44100f * duration);
+			int samples = (int)(SampleRate * duration);
 			// A fixed seed gives the same sound every run, and each clip uses its own seed.
 			System.Random random = new System.Random(seed);
 			float[] dry = new float[samples];
@@ -322,7 +322,7 @@ namespace MM3Nuke
 
 			for(int i = 0; i < samples; i++)
 			{
-				float time = i / 44100f;
+				float time = i / (float)SampleRate;
 				// The pulse ramps from +1 down to -1 over pulseLength, then drops to zero. Two
 				// cascaded one-pole filters round off the edges.
 				float wave = time < pulseLength ? 1f - 2f * time / pulseLength : 0f;
@@ -333,7 +333,7 @@ namespace MM3Nuke
 				// The rumble glides from 46 Hz towards 22 Hz. Accumulating the phase keeps the
 				// glide free of jumps.
 				float frequency = 22f + 24f * Mathf.Exp(-time / 0.6f);
-				phase += 2.0 * Math.PI * frequency / 44100.0;
+				phase += 2.0 * Math.PI * frequency / SampleRate;
 				// A 12 ms attack keeps the onset from clicking.
 				sample += (float)Math.Sin(phase) * (near ? 0.85f : 0.55f) * Mathf.Exp(-time / (near ? 1.4f : 1f)) * (1f - Mathf.Exp(-time / 0.012f));
 
@@ -375,7 +375,7 @@ namespace MM3Nuke
 			float peak = 1e-6f;
 			for(int i = 0; i < samples; i++)
 			{
-				float time = i / 44100f;
+				float time = i / (float)SampleRate;
 				float fade = 1f - NukeMath.Smooth(duration - 2f, duration, time);
 				float outLeft = SoftClip(dry[i] + left[i]) * fade;
 				float outRight = SoftClip(dry[i] + right[i]) * fade;
