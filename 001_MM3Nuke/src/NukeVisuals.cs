@@ -324,7 +324,7 @@ namespace MM3Nuke
         public CloudState Evaluate(float t)
         {
             var s = new CloudState { t = t };
-            s.Rfb = (float)B.FireballRadius(t);
+            s.Rfb = B.FireballRadius(t);
             s.kelvin = B.FireballKelvin(t);
             s.glow = NukeMath.GlowIntensity(s.kelvin);
             s.lum = Mathf.Max(B.Luminosity(t), t < 0 ? 0f : Mathf.Exp(-Mathf.Pow(t / 0.22f, 1.5f)));
@@ -346,7 +346,7 @@ namespace MM3Nuke
             // Rise fraction 1 − e^−u(1+u) goes from 0 to 1: u = 1 gives 0.26 and u = 3 gives 0.80.
             float P = 1f - Mathf.Exp(-u) * (1f + u);
             // The column center always rises at least 35% of Htop above the burst.
-            float hc = Mathf.Max((float)B.Hcenter, Hb + 0.35f * B.Htop);
+            float hc = Mathf.Max(B.Hcenter, Hb + 0.35f * B.Htop);
             s.h = Hb + (hc - Hb) * P;
             // Exact time derivative of h: d/du gives u·e^−u, divided by cw. Rise speed peaks at t
             // = tau.
@@ -354,7 +354,7 @@ namespace MM3Nuke
             float g = 1f - Mathf.Exp(-t / (1.8f * cw));
             // Grows from Rmax toward RcapFinal with time constant 1.8·tau, never smaller than the
             // fireball.
-            s.Rcap = Mathf.Max(s.Rfb, (float)B.Rmax + ((float)B.RcapFinal - (float)B.Rmax) * g);
+            s.Rcap = Mathf.Max(s.Rfb, B.Rmax + (B.RcapFinal - B.Rmax) * g);
             // the head keeps expanding as long as the source column is fed
             if (t > 5 * cw) s.Rcap += 2.5f * (t - 5 * cw);
             s.toroid = NukeMath.Smooth(0.8f * tms, 0.8f * tms + 0.55f * cw, t);
@@ -364,7 +364,7 @@ namespace MM3Nuke
             s.bH = s.Rcap - s.a;
             s.flat = NukeMath.Smooth(0.3f * cw, 4f * cw, t);
             // Vertical semi-axis flattens toward min(BvFinal, bH) between 0.3 and 4 tau.
-            s.bV = Mathf.Lerp(s.bH, Mathf.Min((float)B.BvFinal, s.bH), s.flat);
+            s.bV = Mathf.Lerp(s.bH, Mathf.Min(B.BvFinal, s.bH), s.flat);
             // The 50 m floor keeps omega finite for a tiny head. The 0.004 term adds early spin
             // that dies as the head flattens.
             s.omega = 1.3f * s.vrise / Mathf.Max(s.bV, 50f) + 0.004f * (1f - s.flat);
@@ -1066,7 +1066,7 @@ namespace MM3Nuke
                 float age = trails[p].age + Mathf.Max(0f, t);
                 for (int i = 0; i < PuffsPerTrail; i++)
                 {
-                    float u = (i + 0.5f) / (float)PuffsPerTrail;              // 0 at the ground, 1 at the cloud
+                    float u = (i + 0.5f) / PuffsPerTrail;                     // 0 at the ground, 1 at the cloud
                     float ht = trails[p].top * Mathf.Pow(u, 0.85f);
                     Vector3 pos = trails[p].basePos + new Vector3(0f, ht, 0f);
                     // lateral drift/widening of a real smoke trail as it ages
