@@ -77,8 +77,8 @@ namespace MM3Nuke
             // Below 30 kPa humidity scales down linearly; at 15 kPa it is halved.
             if (groundKPa < 30f) humidity *= Mathf.Clamp01(groundKPa / 30f);
             // An airburst at height Rmax gives 1.0 and one at 4·Rmax gives 0.25. Anything higher
-            // bottoms out at the CellBulge floor of 0.12.
-            dustiness = B.SurfaceBurst ? 1f : Mathf.Clamp(1.25f - (float)B.BurstHeight / (4 * B.Rmax), CellBulge, 1f);
+            // bottoms out at a floor of 0.12.
+            dustiness = B.SurfaceBurst ? 1f : Mathf.Clamp(1.25f - (float)B.BurstHeight / (4 * B.Rmax), 0.12f, 1f);
             // The rng is drawn in a fixed order: wind, then each Init in turn. Reordering or
             // skipping draws changes every particle layout for the same seed.
             float ang = (float)(rng.NextDouble() * Math.PI * 2);
@@ -370,7 +370,7 @@ namespace MM3Nuke
             s.omega = 1.3f * s.vrise / Mathf.Max(s.bV, 50f) + 0.004f * (1f - s.flat);
             s.yBot = s.h - 0.75f * s.bV;
 
-            s.stemR = Mathf.Max(CellBulge * B.Rmax, 0.16f * s.Rcap) * (0.6f + 0.4f * dustiness);
+            s.stemR = Mathf.Max(0.12f * B.Rmax, 0.16f * s.Rcap) * (0.6f + 0.4f * dustiness);
             // Stem base appears when the shock reaches the ground: at 0.4·Tms for a surface burst,
             // otherwise 1.5 s after TGround.
             float tArr = B.SurfaceBurst ? 0.4f * tms : (float)B.TGround + 1.5f;
@@ -554,7 +554,7 @@ namespace MM3Nuke
             AddGlow(c, reach, col, 0, 1, 1f);
             if (s.lum > 0.2f)
             {
-                AddGlow(c, Mathf.Max(s.Rfb * 3f, dist * CellBulge * s.lum), Color.white * s.lum, 0, 1, 2f);
+                AddGlow(c, Mathf.Max(s.Rfb * 3f, dist * 0.12f * s.lum), Color.white * s.lum, 0, 1, 2f);
                 AddGlow(c, Mathf.Max(s.Rfb * 6f, dist * 0.45f * s.lum),
                     new Color(1f, 0.95f, 0.85f) * (0.7f * s.lum) * GlowHaze(c, e), 0, 1, 3f);
             }
@@ -565,7 +565,7 @@ namespace MM3Nuke
         private void UpdateCap(CloudState s, NukeEnv e)
         {
             float t = s.t, dt = e.dt;
-            float bloom = NukeMath.Smooth(CellBulge * B.Tms, 0.55f * B.Tms, t);
+            float bloom = NukeMath.Smooth(0.12f * B.Tms, 0.55f * B.Tms, t);
             float life = 1 - s.fade;
             if (life <= 0f) return;
 
@@ -615,7 +615,7 @@ namespace MM3Nuke
                 float pg = NukeMath.GlowIntensity(pk);
                 Color blk = NukeMath.Blackbody(pk);
 
-                float n = 0.8f + 0.4f * (0.5f + 0.5f * NukeNoise.Noise(cap[i].seed, t * CellBulge * pace, 4.2f));
+                float n = 0.8f + 0.4f * (0.5f + 0.5f * NukeNoise.Noise(cap[i].seed, t * 0.12f * pace, 4.2f));
                 float sz = s.bH * 0.66f * cap[i].sf * (0.85f + 0.3f * (0.5f + 0.5f * turb.x))
                          * n * (1f + 0.18f * Mathf.Clamp(bump, -1f, 1f));
                 // Edges run from 5200 K down to 2300 K, so opacity rises as a puff cools and hot
@@ -701,7 +701,7 @@ namespace MM3Nuke
                 float toCap = NukeMath.Smooth(0.82f, 1f, su);
                 // Over the top 18% the radius blends toward 0.55·bH to join the cap's underside.
                 float rr = Mathf.Lerp(s.stemR * bell, s.bH * 0.55f, toCap) * stem[i].rho;
-                Vector3 turb = Turb(stem[i].seed, t, 0.03f * pace) + 0.4f * Turb(stem[i].seed + 7.7f, t, CellBulge * pace);
+                Vector3 turb = Turb(stem[i].seed, t, 0.03f * pace) + 0.4f * Turb(stem[i].seed + 7.7f, t, 0.12f * pace);
                 Vector3 p = new Vector3(rr * Mathf.Cos(stem[i].phi), y, rr * Mathf.Sin(stem[i].phi)) + turb * (0.35f * s.stemR);
                 Vector3 nrm = new Vector3(Mathf.Cos(stem[i].phi), 0.2f, Mathf.Sin(stem[i].phi)).normalized;
                 p += Drift(p.y, t);
