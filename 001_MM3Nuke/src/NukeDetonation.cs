@@ -625,7 +625,7 @@ namespace MM3Nuke
             {
                 float age = (float)(t - tBoom);
                 // The sharp shake decays with a 1.6 s time constant, the rumble with 12 s.
-                float amp = shakeAmp * Mathf.Exp(-age / FlashHold) + rumbleAmp * Mathf.Exp(-age / 12f);
+                float amp = shakeAmp * Mathf.Exp(-age / 1.6f) + rumbleAmp * Mathf.Exp(-age / 12f);
                 if (amp > 0.005f)
                 {
                     float s = Time.time * 23f;
