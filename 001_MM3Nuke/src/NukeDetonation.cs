@@ -237,7 +237,7 @@ namespace MM3Nuke
             if (t < 0.5) rFireball = Math.Max(rFireball, 30.0); // the flash itself
 
             // thermal pulse weight at this time
-            double blanket = blast.ThermalPulse(t);
+            double pulse = blast.ThermalPulse(t);
             vaporize.Clear(); blow.Clear(); killVessels.Clear();
             var vessels = FlightGlobals.VesselsLoaded;
             for (int vi = 0; vi < vessels.Count; vi++)
@@ -279,9 +279,9 @@ namespace MM3Nuke
                     }
 
                     // Unlike the shock, heat is applied on every step while the pulse is nonzero.
-                    if (blanket > 0)
+                    if (pulse > 0)
                     {
-                        double q = blast.ThermalFluence(r) * blanket;
+                        double q = blast.ThermalFluence(r) * pulse;
                         // skin flux only, and only with a clear line of sight to the burst
                         if (q > 100.0 && LineOfSight(p, id, burst, r))
                             p.AddSkinThermalFlux(q * Area(p) * 0.6 / 1000.0);
@@ -440,8 +440,8 @@ namespace MM3Nuke
 
             // the cloud's own glow adds to the ambient light
             CloudState s = vis.State;
-            float glow = Mathf.Clamp01(s.Rfb / blast.Rmax);
-            float shine = Mathf.Max(s.lum, 0.5f * s.glow * glow);
+            float size = Mathf.Clamp01(s.Rfb / blast.Rmax);
+            float shine = Mathf.Max(s.lum, 0.5f * s.glow * size);
             env.ambient += NukeMath.Blackbody(s.kelvin) * (0.8f * shine);
             // Alpha is forced to 1 after the colour additions.
             env.ambient.a = 1f;
