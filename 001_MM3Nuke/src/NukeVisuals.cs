@@ -570,9 +570,9 @@ namespace MM3Nuke
             if (life <= 0f) return;
 
             float burn = NukeMath.Smooth(25f / pace, 110f / pace, t);
-            Color witetop = new Color(0.52f, 0.31f, 0.18f, 1f);   // burned UNDERSIDE: ochre→rust ramp
-            Color greybot = new Color(0.94f, 0.93f, 0.91f, 1f);   // clean TOP: bright near-white steam
-            Color witeDust = new Color(0.46f, 0.38f, 0.30f, 1f);
+            Color underside = new Color(0.52f, 0.31f, 0.18f, 1f); // burned UNDERSIDE: ochre→rust ramp
+            Color topside = new Color(0.94f, 0.93f, 0.91f, 1f);   // clean TOP: bright near-white steam
+            Color dustTint = new Color(0.46f, 0.38f, 0.30f, 1f);
 
             // conserved chaotic-eddy roll-up, shared across the wind by the head (mean-wind
             // relative), relaxing into a gentle across-mean "barber pole" with a constant plateau
@@ -622,8 +622,8 @@ namespace MM3Nuke
                 // puffs are carried mostly by the glow pass.
                 float opa = NukeMath.Smooth(5200f, 2300f, pk);
                 float shadeT = burn * (0.55f + 0.45f * Mathf.Clamp01(st * 0.5f + 0.5f));
-                Color cc = Color.Lerp(witetop, greybot, shadeT);
-                cc = Color.Lerp(cc, witeDust, 0.4f * dustiness * (B.SurfaceBurst ? 1f : 0.4f) * (1f - burn * 0.6f));
+                Color cc = Color.Lerp(underside, topside, shadeT);
+                cc = Color.Lerp(cc, dustTint, 0.4f * dustiness * (B.SurfaceBurst ? 1f : 0.4f) * (1f - burn * 0.6f));
                 Color col = Shade(cc, outn, e);
                 float relight = Mathf.Lerp(0.36f, 1.08f, Mathf.Clamp01(0.5f + 0.5f * st))
                               * Mathf.Lerp(0.62f, 1f, bw) * Mathf.Clamp(1f + 0.3f * bump, 0.6f, 1.3f);
@@ -732,7 +732,7 @@ namespace MM3Nuke
                         : ocean ? new Color(0.9f, 0.92f, 0.95f, 1f)
                         : new Color(0.58f, 0.49f, 0.39f, 1f);
             float sizeScale = Mathf.Clamp(B.WScale / 7f, 0.3f, 2f);
-            var grav = cfg.cloudLifetime * 0.45f;
+            var settleAge = cfg.cloudLifetime * 0.45f;
 
             if (B.Exo)
             {
@@ -754,11 +754,11 @@ namespace MM3Nuke
             }
             // Atmospheric dust starts only when the shock reaches the ground.
             if (t < B.TGround) return;
-            float e0 = (float)B.GroundRange(t);
+            float groundRange = (float)B.GroundRange(t);
             for (int i = 0; i < dust.Length; i++)
             {
                 float rLim = rDustMax * dust[i].rmaxF;
-                float target = Mathf.Min(e0 * dust[i].lag, rLim);
+                float target = Mathf.Min(groundRange * dust[i].lag, rLim);
                 // Radius only grows with the lagged shock range until the particle reaches its own
                 // limit and settles.
                 if (!dust[i].settled && dust[i].r < target) dust[i].r = target;
@@ -784,7 +784,7 @@ namespace MM3Nuke
                 float faster = (dust[i].lag > 0.96f && !dust[i].settled) ? 1.35f : 1f;
                 Color col = Shade(grime, new Vector3(0, 1, 0), e);
                 col.a = 0.45f * fromFb * faster * NukeMath.Smooth(0f, 0.8f, age)
-                      * (1 - NukeMath.Smooth(0.4f * grav, grav, age))
+                      * (1 - NukeMath.Smooth(0.4f * settleAge, settleAge, age))
                       * (0.5f + 0.5f * dustiness + (ocean ? 0.3f : 0f));
                 col = Haze(col, p, e);
                 float size = (40f + 0.03f * r + 0.6f * w * (0.5f + dust[i].u)) * dust[i].sf * sizeScale;
