@@ -478,7 +478,7 @@ namespace MM3Guidance
          l = level[t];
          return true;
       }
-      public static bool Active(System.Collections.Generic.IEnumerable<Transform> ts)
+      public static bool Active(IEnumerable<Transform> ts)
       {
          foreach (Transform t in ts)
          {

@@ -351,7 +351,7 @@ namespace MM3Guidance
                 TargetPoint t = gc.targets[i];
                 if (!t.enabled) continue;
                 // Terrain below 0 is raised to 0, so a target over water is marked at sea level.
-                double terrain = System.Math.Max(0, body.TerrainAltitude(t.lat, t.lon));
+                double terrain = Math.Max(0, body.TerrainAltitude(t.lat, t.lon));
                 Vector2 p;
                 if (ToScreen(body, t.lat, t.lon, terrain, out p))
                     Crosshair(p, ColTarget, string.Format("{0} ({1})", t.name, i + 1));

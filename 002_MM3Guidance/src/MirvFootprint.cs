@@ -21,7 +21,7 @@ namespace MM3Guidance {
             if (sel.Count < 2) return f;
             // On a body smaller than Earth the ellipse shrinks in proportion, and it is never
             // enlarged. With radius 600000, s2 ≈ 0.0942, a ≈ 15.2 km and b ≈ 3.8 km.
-            double s2 = System.Math.Min(1.0, radius / 6371000.0); // Muster ist auf der Erde vermessen
+            double s2 = Math.Min(1.0, radius / 6371000.0); // Muster ist auf der Erde vermessen
             f.a = MirvFootprint.LengthMi / 2 * Mile * s2; f.b = MirvFootprint.WidthMi / 2 * Mile * s2;
             // Flugrichtung: vom Bezugspunkt zum Schwerpunkt der Ziele; die lange Achse der Ellipse liegt laengs dazu
             Geo.Centroid(sel, out double cLat, out double cLon);
@@ -51,7 +51,7 @@ namespace MM3Guidance {
             for (int i = 0; i < rel.Count; i++) { // jeder Abweichungsfaktor traegt seinen Namen
                 // Normalised elliptic distance, where k ≤ 1 means inside. Along 0.6a and across
                 // 0.8b gives k = 1.0, on the edge.
-                double als = (rel[i][0] - sMid) / f.a, qls = (rel[i][1] - lMid) / f.b, k = System.Math.Sqrt(als * als + qls * qls);
+                double als = (rel[i][0] - sMid) / f.a, qls = (rel[i][1] - lMid) / f.b, k = Math.Sqrt(als * als + qls * qls);
                 // On equal k the earlier target keeps the name.
                 if (k > f.worst) { f.worst = k; f.worstName = sel[i].name; }
             }

@@ -145,7 +145,7 @@ namespace MM3Guidance
             }
             catch (Exception e)
             {
-                UnityEngine.Debug.LogError("[MM3Guidance] silo setup: " + e);
+                Debug.LogError("[MM3Guidance] silo setup: " + e);
             }
         }
 
@@ -229,7 +229,7 @@ namespace MM3Guidance
             string msg = string.Format(CultureInfo.InvariantCulture,
                 "Minuteman launch facility Vandenberg LF-10 {0} for {4} (pad at {1:F1} m, ground {2:F1} to {3:F1} m around it). Restart KSP to load it.",
                 upgrade ? "updated" : "set up", avg, lo, hi, sol ? "Sol" : "Real Solar System");
-            UnityEngine.Debug.Log("[MM3Guidance] " + msg + " Written to " + file);
+            Debug.Log("[MM3Guidance] " + msg + " Written to " + file);
             ScreenMessages.PostScreenMessage(msg, 30f, ScreenMessageStyle.UPPER_LEFT);
         }
     }

@@ -52,7 +52,7 @@ namespace MM3Guidance {
             // without a prediction appear.
             if (double.IsNaN(v) || double.IsInfinity(v)) return "";
             // Invariant culture keeps '.' as the decimal mark; a ',' decimal would split fields.
-            return System.Math.Round(v, digits).ToString(CultureInfo.InvariantCulture);
+            return Math.Round(v, digits).ToString(CultureInfo.InvariantCulture);
         }
 
         public void Sample(GuidanceComputer gc, double met) {
