@@ -290,7 +290,7 @@ namespace MM3Guidance
          }
          Vector3 com = v.CoM;
          // Mass floored at 0.05 so the ratio below stays finite.
-         float mass = Mathf.Max(BurnRest, v.GetTotalMass());
+         float mass = Mathf.Max(0.05f, v.GetTotalMass());
          Vector3 wantAxis = turnError.normalized;
          /* authority of the strongest single jet or pair on the wanted axis */
          float strongest = 0f;
@@ -385,7 +385,7 @@ namespace MM3Guidance
          }
          bool fwd = along > 0f; /* the wanted translation is along reference up */
          Vector3 com = v.CoM;
-         float mass = Mathf.Max(BurnRest, v.GetTotalMass());
+         float mass = Mathf.Max(0.05f, v.GetTotalMass());
          List<Jet> sel = new List<Jet>();
          Vector3 force = Vector3.zero, torque = Vector3.zero;
          foreach (Jet j in jets)

@@ -141,7 +141,7 @@ namespace MM3Guidance
         {
             // The cone is scaled by width, so the nozzle radius is divided by it: 0.07/0.45 ≈
             // 0.156. The cap keeps it below the 0.5 peak radius.
-            float exit = Mathf.Clamp(mainExitRadius / Mathf.Max(DiamondStart, width), 0.02f, 0.45f);
+            float exit = Mathf.Clamp(mainExitRadius / Mathf.Max(0.05f, width), 0.02f, 0.45f);
             var f = Make(parent, rot, length, width);
             f.mesh = ConeMesh(exit, out f.nrm);
             f.col = new Color[f.mesh.vertexCount];
