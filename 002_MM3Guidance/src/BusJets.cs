@@ -342,10 +342,10 @@ namespace MM3Guidance
                }
                /* cost per unit of authority: the spilled rotation and the
                 * translation the pair adds are both charged */
-               float dv = (1f + SpillTorquePenalty * spill) / along + SideForceCost * (force.magnitude / mass) / along;
-               if (dv < bestCost)
+               float cost = (1f + SpillTorquePenalty * spill) / along + SideForceCost * (force.magnitude / mass) / along;
+               if (cost < bestCost)
                {
-                  bestCost = dv;
+                  bestCost = cost;
                   best = along;
                   bestA = a;
                   bestB = i != j ? b : null;
@@ -407,10 +407,10 @@ namespace MM3Guidance
          // 0.1 over a net 0.5 gives 0.2 s; if the group's torque gives 0.05 rad/s², the spin cap
          // cuts it to 0.07 s.
          float length = Mathf.Abs(along) / proj;
-         float spinInstall = Alpha(v, torque).magnitude;
-         if (spinInstall > 1e-5f)
+         float spinAccel = Alpha(v, torque).magnitude;
+         if (spinAccel > 1e-5f)
          {
-            length = Mathf.Min(length, TrimSpinLimit / spinInstall);
+            length = Mathf.Min(length, TrimSpinLimit / spinAccel);
          }
          if (length < 0.0005f)
          {
