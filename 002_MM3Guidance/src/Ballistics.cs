@@ -149,9 +149,9 @@ namespace MM3Guidance
       {
          double w = spin.magnitude;
          Vector3d q = w > 0.0 ? RotateAbout(r, spin / w, -w * t) : r;
-         Vector3d w0 = b.position + q;
-         lat = b.GetLatitude(w0);
-         lon = Geo.WrapLon(b.GetLongitude(w0));
+         Vector3d world = b.position + q;
+         lat = b.GetLatitude(world);
+         lon = Geo.WrapLon(b.GetLongitude(world));
       }
 
       /*
@@ -216,11 +216,11 @@ namespace MM3Guidance
                   Vector3d up = (pos - b.position).normalized;
                   Vector3d toSun = (sun.position - pos).normalized;
                   b.GetAtmoThermalStats(false, sun, toSun, Vector3d.Dot(toSun, up), up, h, ref dT, ref dFlux, ref dAlbedo);
-                  double TF = b.GetFullTemperature(h, dT);
+                  double tFull = b.GetFullTemperature(h, dT);
                   // A missing or non-physical temperature keeps the standard density.
-                  if (!double.IsNaN(TF) && TF > 1.0)
+                  if (!double.IsNaN(tFull) && tFull > 1.0)
                   {
-                     r = b.GetDensity(p0, TF);
+                     r = b.GetDensity(p0, tFull);
                   }
                }
                /* the variation parts are slow and never cross zero over the column, so
