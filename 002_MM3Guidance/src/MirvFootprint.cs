@@ -35,10 +35,10 @@ namespace MM3Guidance {
             double mn = double.MaxValue, mx = double.MinValue, ln = double.MaxValue, lx = double.MinValue;
             List<double[]> rel = new List<double[]>();
             foreach (TargetPoint t in sel) {
-                Geo.Miss(radius, cLat, cLon, t.lat, t.lon, out double nrth, out double est);
+                Geo.Miss(radius, cLat, cLon, t.lat, t.lon, out double north, out double east);
                 // Rotates north/east into along-track and cross-track components relative to
                 // heading.
-                double along = nrth * hc + est * hs, across = -nrth * hs + est * hc;
+                double along = north * hc + east * hs, across = -north * hs + east * hc;
                 rel.Add(new double[]{ along, across });
                 if (along < mn) mn = along; if (along > mx) mx = along;
                 if (across < ln) ln = across; if (across > lx) lx = across;
