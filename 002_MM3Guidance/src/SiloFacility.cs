@@ -399,12 +399,12 @@ namespace MM3Guidance {
 					// low 32. The uint cast stops a negative id from sign-extending over the high
 					// half.
 					long key = ((long)tid << 32) ^ (uint)c.GetInstanceID();
-					bool wasOurs = !ignored.Add(key);
+					bool recorded = !ignored.Add(key);
 					// Skipped only when the pair is recorded, not back, and still ignored by
 					// physics.
-					if (wasOurs && !back && Physics.GetIgnoreCollision(c, t)) { continue; } // pair already ignored
+					if (recorded && !back && Physics.GetIgnoreCollision(c, t)) { continue; } // pair already ignored
 					Physics.IgnoreCollision(c, t, true);
-					if (wasOurs) { renewed++; where = t.name; }
+					if (recorded) { renewed++; where = t.name; }
 				}
 				terrainEver.Add(tid);
 			}
