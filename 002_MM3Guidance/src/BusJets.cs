@@ -290,7 +290,7 @@ namespace MM3Guidance
          }
          Vector3 com = v.CoM;
          // Mass floored at 0.05 so the ratio below stays finite.
-         float mass = Mathf.Max(BurnRest, v.GetTotalMass());
+         float mass = Mathf.Max(0.05f, v.GetTotalMass());
          Vector3 wantAxis = turnError.normalized;
          /* authority of the strongest single jet or pair on the wanted axis */
          float strongest = 0f;
@@ -342,10 +342,10 @@ namespace MM3Guidance
                }
                /* cost per unit of authority: the spilled rotation and the
                 * translation the pair adds are both charged */
-               float dv = (1f + SpillTorquePenalty * spill) / along + SideForceCost * (force.magnitude / mass) / along;
-               if (dv < bestCost)
+               float cost = (1f + SpillTorquePenalty * spill) / along + SideForceCost * (force.magnitude / mass) / along;
+               if (cost < bestCost)
                {
-                  bestCost = dv;
+                  bestCost = cost;
                   best = along;
                   bestA = a;
                   bestB = i != j ? b : null;
@@ -385,7 +385,7 @@ namespace MM3Guidance
          }
          bool fwd = along > 0f; /* the wanted translation is along reference up */
          Vector3 com = v.CoM;
-         float mass = Mathf.Max(BurnRest, v.GetTotalMass());
+         float mass = Mathf.Max(0.05f, v.GetTotalMass());
          List<Jet> sel = new List<Jet>();
          Vector3 force = Vector3.zero, torque = Vector3.zero;
          foreach (Jet j in jets)
@@ -407,10 +407,10 @@ namespace MM3Guidance
          // 0.1 over a net 0.5 gives 0.2 s; if the group's torque gives 0.05 rad/s², the spin cap
          // cuts it to 0.07 s.
          float length = Mathf.Abs(along) / proj;
-         float spinInstall = Alpha(v, torque).magnitude;
-         if (spinInstall > 1e-5f)
+         float spinAccel = Alpha(v, torque).magnitude;
+         if (spinAccel > 1e-5f)
          {
-            length = Mathf.Min(length, TrimSpinLimit / spinInstall);
+            length = Mathf.Min(length, TrimSpinLimit / spinAccel);
          }
          if (length < 0.0005f)
          {
@@ -478,7 +478,7 @@ namespace MM3Guidance
          l = level[t];
          return true;
       }
-      public static bool Active(System.Collections.Generic.IEnumerable<Transform> ts)
+      public static bool Active(IEnumerable<Transform> ts)
       {
          foreach (Transform t in ts)
          {

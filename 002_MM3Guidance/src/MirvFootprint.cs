@@ -21,7 +21,7 @@ namespace MM3Guidance {
             if (sel.Count < 2) return f;
             // On a body smaller than Earth the ellipse shrinks in proportion, and it is never
             // enlarged. With radius 600000, s2 ≈ 0.0942, a ≈ 15.2 km and b ≈ 3.8 km.
-            double s2 = System.Math.Min(1.0, radius / 6371000.0); // Muster ist auf der Erde vermessen
+            double s2 = Math.Min(1.0, radius / 6371000.0); // Muster ist auf der Erde vermessen
             f.a = MirvFootprint.LengthMi / 2 * Mile * s2; f.b = MirvFootprint.WidthMi / 2 * Mile * s2;
             // Flugrichtung: vom Bezugspunkt zum Schwerpunkt der Ziele; die lange Achse der Ellipse liegt laengs dazu
             Geo.Centroid(sel, out double cLat, out double cLon);
@@ -35,10 +35,10 @@ namespace MM3Guidance {
             double mn = double.MaxValue, mx = double.MinValue, ln = double.MaxValue, lx = double.MinValue;
             List<double[]> rel = new List<double[]>();
             foreach (TargetPoint t in sel) {
-                Geo.Miss(radius, cLat, cLon, t.lat, t.lon, out double nrth, out double est);
+                Geo.Miss(radius, cLat, cLon, t.lat, t.lon, out double north, out double east);
                 // Rotates north/east into along-track and cross-track components relative to
                 // heading.
-                double along = nrth * hc + est * hs, across = -nrth * hs + est * hc;
+                double along = north * hc + east * hs, across = -north * hs + east * hc;
                 rel.Add(new double[]{ along, across });
                 if (along < mn) mn = along; if (along > mx) mx = along;
                 if (across < ln) ln = across; if (across > lx) lx = across;
@@ -51,7 +51,7 @@ namespace MM3Guidance {
             for (int i = 0; i < rel.Count; i++) { // jeder Abweichungsfaktor traegt seinen Namen
                 // Normalised elliptic distance, where k ≤ 1 means inside. Along 0.6a and across
                 // 0.8b gives k = 1.0, on the edge.
-                double als = (rel[i][0] - sMid) / f.a, qls = (rel[i][1] - lMid) / f.b, k = System.Math.Sqrt(als * als + qls * qls);
+                double als = (rel[i][0] - sMid) / f.a, qls = (rel[i][1] - lMid) / f.b, k = Math.Sqrt(als * als + qls * qls);
                 // On equal k the earlier target keeps the name.
                 if (k > f.worst) { f.worst = k; f.worstName = sel[i].name; }
             }
