@@ -106,7 +106,7 @@ namespace MM3Guidance
         // Guidance outputs
         public TargetPoint[] targets;
         public Prediction prediction;
-        public System.Collections.Generic.List<Vector3d> busPath;   // planned trajectory, metres, for the map view
+        public List<Vector3d> busPath;   // planned trajectory, metres, for the map view
         private double lastPathUT = 0;
         private const double PathInterval = 0.25;
         public double aimLat, aimLon; // aim point
@@ -134,7 +134,7 @@ namespace MM3Guidance
         private int frame = 0;
 
         private int rvIndex = 0;
-        private System.Collections.Generic.List<Part> rvQueue;
+        private List<Part> rvQueue;
 
         // Last solution, to use as the warm start for the next solve
         private V2 solveX;
@@ -585,7 +585,7 @@ namespace MM3Guidance
             if (log.Count > 400) log.RemoveAt(0);
             Debug.Log("[MM3Guidance] " + msg);
             // Same events, same order, to the telemetry stream
-            telemetry.Note(string.Format(System.Globalization.CultureInfo.InvariantCulture, "T{0}{1:F1}s {2}", met < 0 ? "-" : "+", Math.Abs(met), msg));
+            telemetry.Note(string.Format(CultureInfo.InvariantCulture, "T{0}{1:F1}s {2}", met < 0 ? "-" : "+", Math.Abs(met), msg));
             // Flushed on every line.
             telemetry.Flush();
         }
@@ -613,7 +613,7 @@ namespace MM3Guidance
         {
             double r = Body.Radius;
             double range = Geo.Distance(r, launchLat, launchLon, v.latitude, v.longitude);
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            return string.Format(CultureInfo.InvariantCulture,
                 "{0:N0} nautical miles - {1}", range / MPerNmi, AltFt(v));
         }
 
@@ -2873,7 +2873,7 @@ namespace MM3Guidance
 
             // A burn of fixed size at pitch pz above the horizontal track and yaw py across it,
             // both in degrees.
-            System.Func<double, double, Vector3d> dirOf = (pz, py) =>
+            Func<double, double, Vector3d> dirOf = (pz, py) =>
             {
                 double pr = pz * Math.PI / 180;
                 double ry = py * Math.PI / 180;
