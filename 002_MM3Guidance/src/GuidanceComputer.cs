@@ -488,7 +488,7 @@ namespace MM3Guidance
         private readonly int[] signSamples = new int[3];
         private readonly bool[] signLocked = new bool[3];
         private double lastFireUT = -1e9;
-        private double trimTimeout = 40;
+        private double trimTimeout = TrimTimeout;
         private Vector3 transSign = Vector3.one;
 
         public GuidanceComputer(Vessel v, Part bus, TargetPoint[] t)
@@ -731,7 +731,7 @@ namespace MM3Guidance
                 return out_ || (e.flameout && e.finalThrust < 0.02f * e.maxThrust);
             }
             // Never produced thrust: give a few seconds for light-up, then write it off rather than waiting forever
-            if (UT - ignitionSeenUT[pid] > 4.0) { burnoutNote = " (failed to ignite)"; return true; }
+            if (UT - ignitionSeenUT[pid] > IgnitionTimeout) { burnoutNote = " (failed to ignite)"; return true; }
             return false;
         }
 
@@ -1594,7 +1594,7 @@ namespace MM3Guidance
             // t counts from Enter(SiloDoor), at the same UT launchUT was derived from. So 5 s is
             // SiloCountdown, 7.9 s is the umbilical's start at launchUT − 0.5, and 8.4 s is
             // launchUT. These literals must move with the constants.
-            if (!doorOpenLogged && t >= 5)
+            if (!doorOpenLogged && t >= SiloCountdown)
             {
                 doorOpenLogged = true;
                 Log("Launcher closure door: gas actuator fired, door running back.");
@@ -2170,7 +2170,7 @@ namespace MM3Guidance
             // Under 0.5 m/s² of sideways acceleration, no yaw.
             if (accel > 0.5)
             {
-                double limit = Math.Sin(0.3490658503988659);
+                double limit = Math.Sin(MaxYaw * Math.PI / 180);
                 // Yaw sine that nulls the cross-plane velocity over AzTau seconds, held within a
                 // fixed limit. 40 m/s at 20 m/s² gives 0.25.
                 yaw = Math.Max(-limit, Math.Min(limit, xPlaneVel / (AzTau * accel)));
@@ -2276,7 +2276,7 @@ namespace MM3Guidance
                 for (int i = 0; i < 4; i++)
                 {
                     // Four flames at 45°, 135°, 225° and 315° round the axis, 0.62 m out.
-                    float angle = i * 3.1415927f / 2f + 0.7853982f;
+                    float angle = i * Mathf.PI / 2f + Mathf.PI / 4f;
                     Vector3 offset = side * Mathf.Cos(angle) + side2 * Mathf.Sin(angle);
                     RetroFlame(prefab, com + aft * (reach - 0.1f) + offset * 0.62f, aft, root);
                 }
