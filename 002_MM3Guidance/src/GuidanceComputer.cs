@@ -611,8 +611,7 @@ namespace MM3Guidance
 
         private string Where(Vessel v)
         {
-            double r = Body.Radius;
-            double range = Geo.Distance(r, launchLat, launchLon, v.latitude, v.longitude);
+            double range = Geo.Distance(Body.Radius, launchLat, launchLon, v.latitude, v.longitude);
             return string.Format(CultureInfo.InvariantCulture,
                 "{0:N0} nautical miles - {1}", range / MPerNmi, AltFt(v));
         }
@@ -2565,8 +2564,7 @@ namespace MM3Guidance
         private double MissWith(TargetPoint t, Vector3d dv)
         {
             // Includes the RV's own separation push.
-            Vector3d sepPush = SepPushNow();
-            Prediction p = PredictNow(false, dv + sepPush);
+            Prediction p = PredictNow(false, dv + SepPushNow());
             if (!p.valid) return double.PositiveInfinity;
             return Geo.Distance(Body.Radius, p.lat, p.lon, t.lat, t.lon);
         }
