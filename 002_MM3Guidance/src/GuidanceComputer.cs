@@ -227,7 +227,7 @@ namespace MM3Guidance
         private Part stage3Part;
         private Vector3d retroDir;
         private Vector3d sepHold;
-        private double retroDone;
+        private double retroDelivered;
         private double retroTime;
         private bool retroLogged;
 
@@ -721,13 +721,13 @@ namespace MM3Guidance
             PartResource prop = MotorPropellant(p);
             // Empty below 0.05% of capacity, but never under 0.05 units. 2000 units of capacity
             // gives a threshold of 1.
-            bool out_ = prop == null || prop.amount < Math.Max(0.05, 0.0005 * prop.maxAmount);
+            bool empty = prop == null || prop.amount < Math.Max(0.05, 0.0005 * prop.maxAmount);
 
             if (thrustSeen.Contains(pid))
             {
                 burnoutNote = "";
                 // Flameout counts only once thrust is below 2% of maximum.
-                return out_ || (e.flameout && e.finalThrust < 0.02f * e.maxThrust);
+                return empty || (e.flameout && e.finalThrust < 0.02f * e.maxThrust);
             }
             // Never produced thrust: give a few seconds for light-up, then write it off rather than waiting forever
             if (UT - ignitionSeenUT[pid] > IgnitionTimeout) { burnoutNote = " (failed to ignite)"; return true; }
@@ -2236,7 +2236,7 @@ namespace MM3Guidance
             // forward direction.
             retroDir = -((Vector3d)vessel.ReferenceTransform.up).normalized;
             sepHold = ((Vector3d)vessel.ReferenceTransform.up).normalized;
-            retroDone = 0;
+            retroDelivered = 0;
             retroTime = 0;
             retroLogged = false;
             Vessel s3 = stage3Part != null ? stage3Part.vessel : null;
@@ -2319,13 +2319,13 @@ namespace MM3Guidance
                 // The same velocity change on every part, so the stack moves as one.
                 foreach (Part p in s3.parts)
                     if (p.Rigidbody != null) p.Rigidbody.AddForce(push, ForceMode.VelocityChange);
-                retroDone += RetroDv * step / RetroBurn;
+                retroDelivered += RetroDv * step / RetroBurn;
                 return;
             }
             if (!retroLogged)
             {
                 retroLogged = true;
-                Log(string.Format(CultureInfo.InvariantCulture, "Stage 3 retro motors: {0:F1} m/s off the spent stage in {1:F1} s; the PBV holds its attitude on its jets.", retroDone, retroTime));
+                Log(string.Format(CultureInfo.InvariantCulture, "Stage 3 retro motors: {0:F1} m/s off the spent stage in {1:F1} s; the PBV holds its attitude on its jets.", retroDelivered, retroTime));
             }
             double gap = s3Live ? (s3.CoMD - vessel.CoMD).magnitude : double.MaxValue;
             // Waits at least SepCoast and until SepGap metres apart, but no longer than 15 s.
@@ -2968,13 +2968,13 @@ namespace MM3Guidance
             // velocity.
             if (o == null || secondsAhead < 0 || double.IsNaN(secondsAhead)) return Vector3d.zero;
             // Orbit velocity in the orbit's frame; .xzy swaps y and z into world axis order.
-            Vector3d was = o.getOrbitalVelocityAtUT(UT).xzy;
-            Vector3d nowNow = o.getOrbitalVelocityAtUT(UT + secondsAhead).xzy;
+            Vector3d velNow = o.getOrbitalVelocityAtUT(UT).xzy;
+            Vector3d velLater = o.getOrbitalVelocityAtUT(UT + secondsAhead).xzy;
             // Too slow at either end to give a direction.
-            if (was.sqrMagnitude < 1 || nowNow.sqrMagnitude < 1 || vessel.obt_velocity.sqrMagnitude < 1) return Vector3d.zero;
+            if (velNow.sqrMagnitude < 1 || velLater.sqrMagnitude < 1 || vessel.obt_velocity.sqrMagnitude < 1) return Vector3d.zero;
             // Rotate the later direction by how far the orbit's own frame differs from the vessel's velocity now
-            var swing = Quaternion.FromToRotation(was.normalized, vessel.obt_velocity.normalized);
-            return ((Vector3d)(swing * (Vector3)nowNow.normalized)).normalized;
+            var swing = Quaternion.FromToRotation(velNow.normalized, vessel.obt_velocity.normalized);
+            return ((Vector3d)(swing * (Vector3)velLater.normalized)).normalized;
         }
 
         private double DeployRange
