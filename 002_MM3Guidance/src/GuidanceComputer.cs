@@ -106,7 +106,7 @@ namespace MM3Guidance
         // Guidance outputs
         public TargetPoint[] targets;
         public Prediction prediction;
-        public System.Collections.Generic.List<Vector3d> busPath;   // planned trajectory, metres, for the map view
+        public List<Vector3d> busPath;   // planned trajectory, metres, for the map view
         private double lastPathUT = 0;
         private const double PathInterval = 0.25;
         public double aimLat, aimLon; // aim point
@@ -134,7 +134,7 @@ namespace MM3Guidance
         private int frame = 0;
 
         private int rvIndex = 0;
-        private System.Collections.Generic.List<Part> rvQueue;
+        private List<Part> rvQueue;
 
         // Last solution, to use as the warm start for the next solve
         private V2 solveX;
@@ -227,7 +227,7 @@ namespace MM3Guidance
         private Part stage3Part;
         private Vector3d retroDir;
         private Vector3d sepHold;
-        private double retroDone;
+        private double retroDelivered;
         private double retroTime;
         private bool retroLogged;
 
@@ -488,7 +488,7 @@ namespace MM3Guidance
         private readonly int[] signSamples = new int[3];
         private readonly bool[] signLocked = new bool[3];
         private double lastFireUT = -1e9;
-        private double trimTimeout = 40;
+        private double trimTimeout = TrimTimeout;
         private Vector3 transSign = Vector3.one;
 
         public GuidanceComputer(Vessel v, Part bus, TargetPoint[] t)
@@ -585,7 +585,7 @@ namespace MM3Guidance
             if (log.Count > 400) log.RemoveAt(0);
             Debug.Log("[MM3Guidance] " + msg);
             // Same events, same order, to the telemetry stream
-            telemetry.Note(string.Format(System.Globalization.CultureInfo.InvariantCulture, "T{0}{1:F1}s {2}", met < 0 ? "-" : "+", Math.Abs(met), msg));
+            telemetry.Note(string.Format(CultureInfo.InvariantCulture, "T{0}{1:F1}s {2}", met < 0 ? "-" : "+", Math.Abs(met), msg));
             // Flushed on every line.
             telemetry.Flush();
         }
@@ -611,9 +611,8 @@ namespace MM3Guidance
 
         private string Where(Vessel v)
         {
-            double r = Body.Radius;
-            double range = Geo.Distance(r, launchLat, launchLon, v.latitude, v.longitude);
-            return string.Format(System.Globalization.CultureInfo.InvariantCulture,
+            double range = Geo.Distance(Body.Radius, launchLat, launchLon, v.latitude, v.longitude);
+            return string.Format(CultureInfo.InvariantCulture,
                 "{0:N0} nautical miles - {1}", range / MPerNmi, AltFt(v));
         }
 
@@ -722,16 +721,16 @@ namespace MM3Guidance
             PartResource prop = MotorPropellant(p);
             // Empty below 0.05% of capacity, but never under 0.05 units. 2000 units of capacity
             // gives a threshold of 1.
-            bool out_ = prop == null || prop.amount < Math.Max(0.05, 0.0005 * prop.maxAmount);
+            bool empty = prop == null || prop.amount < Math.Max(0.05, 0.0005 * prop.maxAmount);
 
             if (thrustSeen.Contains(pid))
             {
                 burnoutNote = "";
                 // Flameout counts only once thrust is below 2% of maximum.
-                return out_ || (e.flameout && e.finalThrust < 0.02f * e.maxThrust);
+                return empty || (e.flameout && e.finalThrust < 0.02f * e.maxThrust);
             }
             // Never produced thrust: give a few seconds for light-up, then write it off rather than waiting forever
-            if (UT - ignitionSeenUT[pid] > 4.0) { burnoutNote = " (failed to ignite)"; return true; }
+            if (UT - ignitionSeenUT[pid] > IgnitionTimeout) { burnoutNote = " (failed to ignite)"; return true; }
             return false;
         }
 
@@ -1594,7 +1593,7 @@ namespace MM3Guidance
             // t counts from Enter(SiloDoor), at the same UT launchUT was derived from. So 5 s is
             // SiloCountdown, 7.9 s is the umbilical's start at launchUT − 0.5, and 8.4 s is
             // launchUT. These literals must move with the constants.
-            if (!doorOpenLogged && t >= 5)
+            if (!doorOpenLogged && t >= SiloCountdown)
             {
                 doorOpenLogged = true;
                 Log("Launcher closure door: gas actuator fired, door running back.");
@@ -2170,7 +2169,7 @@ namespace MM3Guidance
             // Under 0.5 m/s² of sideways acceleration, no yaw.
             if (accel > 0.5)
             {
-                double limit = Math.Sin(0.3490658503988659);
+                double limit = Math.Sin(MaxYaw * Math.PI / 180);
                 // Yaw sine that nulls the cross-plane velocity over AzTau seconds, held within a
                 // fixed limit. 40 m/s at 20 m/s² gives 0.25.
                 yaw = Math.Max(-limit, Math.Min(limit, xPlaneVel / (AzTau * accel)));
@@ -2237,7 +2236,7 @@ namespace MM3Guidance
             // forward direction.
             retroDir = -((Vector3d)vessel.ReferenceTransform.up).normalized;
             sepHold = ((Vector3d)vessel.ReferenceTransform.up).normalized;
-            retroDone = 0;
+            retroDelivered = 0;
             retroTime = 0;
             retroLogged = false;
             Vessel s3 = stage3Part != null ? stage3Part.vessel : null;
@@ -2276,7 +2275,7 @@ namespace MM3Guidance
                 for (int i = 0; i < 4; i++)
                 {
                     // Four flames at 45°, 135°, 225° and 315° round the axis, 0.62 m out.
-                    float angle = i * 3.1415927f / 2f + 0.7853982f;
+                    float angle = i * Mathf.PI / 2f + Mathf.PI / 4f;
                     Vector3 offset = side * Mathf.Cos(angle) + side2 * Mathf.Sin(angle);
                     RetroFlame(prefab, com + aft * (reach - 0.1f) + offset * 0.62f, aft, root);
                 }
@@ -2320,13 +2319,13 @@ namespace MM3Guidance
                 // The same velocity change on every part, so the stack moves as one.
                 foreach (Part p in s3.parts)
                     if (p.Rigidbody != null) p.Rigidbody.AddForce(push, ForceMode.VelocityChange);
-                retroDone += RetroDv * step / RetroBurn;
+                retroDelivered += RetroDv * step / RetroBurn;
                 return;
             }
             if (!retroLogged)
             {
                 retroLogged = true;
-                Log(string.Format(CultureInfo.InvariantCulture, "Stage 3 retro motors: {0:F1} m/s off the spent stage in {1:F1} s; the PBV holds its attitude on its jets.", retroDone, retroTime));
+                Log(string.Format(CultureInfo.InvariantCulture, "Stage 3 retro motors: {0:F1} m/s off the spent stage in {1:F1} s; the PBV holds its attitude on its jets.", retroDelivered, retroTime));
             }
             double gap = s3Live ? (s3.CoMD - vessel.CoMD).magnitude : double.MaxValue;
             // Waits at least SepCoast and until SepGap metres apart, but no longer than 15 s.
@@ -2565,8 +2564,7 @@ namespace MM3Guidance
         private double MissWith(TargetPoint t, Vector3d dv)
         {
             // Includes the RV's own separation push.
-            Vector3d sepPush = SepPushNow();
-            Prediction p = PredictNow(false, dv + sepPush);
+            Prediction p = PredictNow(false, dv + SepPushNow());
             if (!p.valid) return double.PositiveInfinity;
             return Geo.Distance(Body.Radius, p.lat, p.lon, t.lat, t.lon);
         }
@@ -2873,7 +2871,7 @@ namespace MM3Guidance
 
             // A burn of fixed size at pitch pz above the horizontal track and yaw py across it,
             // both in degrees.
-            System.Func<double, double, Vector3d> dirOf = (pz, py) =>
+            Func<double, double, Vector3d> dirOf = (pz, py) =>
             {
                 double pr = pz * Math.PI / 180;
                 double ry = py * Math.PI / 180;
@@ -2970,13 +2968,13 @@ namespace MM3Guidance
             // velocity.
             if (o == null || secondsAhead < 0 || double.IsNaN(secondsAhead)) return Vector3d.zero;
             // Orbit velocity in the orbit's frame; .xzy swaps y and z into world axis order.
-            Vector3d was = o.getOrbitalVelocityAtUT(UT).xzy;
-            Vector3d nowNow = o.getOrbitalVelocityAtUT(UT + secondsAhead).xzy;
+            Vector3d velNow = o.getOrbitalVelocityAtUT(UT).xzy;
+            Vector3d velLater = o.getOrbitalVelocityAtUT(UT + secondsAhead).xzy;
             // Too slow at either end to give a direction.
-            if (was.sqrMagnitude < 1 || nowNow.sqrMagnitude < 1 || vessel.obt_velocity.sqrMagnitude < 1) return Vector3d.zero;
+            if (velNow.sqrMagnitude < 1 || velLater.sqrMagnitude < 1 || vessel.obt_velocity.sqrMagnitude < 1) return Vector3d.zero;
             // Rotate the later direction by how far the orbit's own frame differs from the vessel's velocity now
-            var swing = Quaternion.FromToRotation(was.normalized, vessel.obt_velocity.normalized);
-            return ((Vector3d)(swing * (Vector3)nowNow.normalized)).normalized;
+            var swing = Quaternion.FromToRotation(velNow.normalized, vessel.obt_velocity.normalized);
+            return ((Vector3d)(swing * (Vector3)velLater.normalized)).normalized;
         }
 
         private double DeployRange
